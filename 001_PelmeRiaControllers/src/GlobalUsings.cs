@@ -1,0 +1,1 @@
+global using MeasuringQuantities = Fentevo.SDK.V9.SDKV9Table;
