@@ -308,12 +308,7 @@ namespace CodeksServiceManager
 			startInfo.RedirectStandardOutput = true;
 			startInfo.UseShellExecute = false;
 			startInfo.CreateNoWindow = true;
-			startInfo.ArgumentList.Add("http");
-			startInfo.ArgumentList.Add("add");
-			startInfo.ArgumentList.Add("sslcert");
-			startInfo.ArgumentList.Add("ipport=0.0.0.0:" + port.ToString());
-			startInfo.ArgumentList.Add("certhash=" + thumbprint);
-			startInfo.ArgumentList.Add("appid=" + appId);
+			startInfo.Arguments = "http add sslcert ipport=0.0.0.0:" + port.ToString() + " certhash=" + thumbprint + " appid=" + appId;
 			Process process = Process.Start(startInfo);
 			commandResult = "";
 			while (!process.StandardOutput.EndOfStream)
@@ -337,10 +332,7 @@ namespace CodeksServiceManager
 			startInfo.RedirectStandardOutput = true;
 			startInfo.UseShellExecute = false;
 			startInfo.CreateNoWindow = true;
-			startInfo.ArgumentList.Add("http");
-			startInfo.ArgumentList.Add("delete");
-			startInfo.ArgumentList.Add("sslcert");
-			startInfo.ArgumentList.Add("ipport=0.0.0.0:" + port.ToString());
+			startInfo.Arguments = "http delete sslcert ipport=0.0.0.0:" + port.ToString();
 
 			Process process = Process.Start(startInfo);
 			commandResult = "";
@@ -367,10 +359,7 @@ namespace CodeksServiceManager
 			startInfo.RedirectStandardOutput = true;
 			startInfo.UseShellExecute = false;
 			startInfo.CreateNoWindow = true;
-			startInfo.ArgumentList.Add("http");
-			startInfo.ArgumentList.Add("show");
-			startInfo.ArgumentList.Add("sslcert");
-			startInfo.ArgumentList.Add("ipport=0.0.0.0:" + port.ToString());
+			startInfo.Arguments = "http show sslcert ipport=0.0.0.0:" + port.ToString();
 
 			Process process = Process.Start(startInfo);
 			commandResult = "";

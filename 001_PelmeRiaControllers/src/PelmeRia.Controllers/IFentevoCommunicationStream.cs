@@ -9,5 +9,10 @@ namespace PelmeRia.Controllers
         void Clear();
 
         void Close();
+
+        void Write(byte[] data);
+
+        /// <summary>Reads up to <paramref name="count"/> bytes; returns how many came, 0 when none came within <paramref name="timeoutMs"/>.</summary>
+        int Read(byte[] buffer, int offset, int count, int timeoutMs);
     }
 }

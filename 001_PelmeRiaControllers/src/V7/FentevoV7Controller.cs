@@ -182,6 +182,7 @@ namespace PelmeRia.Controllers.V7 {
 						break;
 					case "MemoryCapacity":
 						this.connectedControllerMemoryCapacity = (byte)_Definitions.DefApplication.GetValue(record, "MemoryCapacity");
+						value = this.connectedControllerMemoryCapacity.ToString();
 						break;
 					default:
 						value = (string)_Definitions.DefApplication.GetValueAsString(record, tableItem.Key);
@@ -865,6 +866,20 @@ namespace PelmeRia.Controllers.V7 {
 			connectedControllerDeviceTime = DateTimeUtils.RoundTimeToSeconds(now_utc);
 		}
 
+		private int TranslateV9TableToV7Address(SDKV9Table table) {
+			switch (table) {
+				case SDKV9Table.Application: return FentevoV7Definitions.ADDRESS_APPLICATION;
+				case SDKV9Table.tParameters: return FentevoDevices.V7to9Controllers.Contains(this.controllerType) ? FentevoV7Definitions.V9_ADDRESS_SETTINGS : FentevoV7Definitions.ADDRESS_SETTINGS;
+				case SDKV9Table.Users: return FentevoV7Definitions.ADDRESS_USERS;
+				case SDKV9Table.UserNames: return FentevoV7Definitions.V9_ADDRESS_NAMES;
+				case SDKV9Table.AccessControlStructures: return FentevoV7Definitions.ADDRESS_STRUCTURES;
+				case SDKV9Table.tTimeIntervals: return FentevoV7Definitions.ADDRESS_TIMES;
+				case SDKV9Table.tMasters: return FentevoV7Definitions.V9_ADDRESS_MASTER;
+				case SDKV9Table.KeyTypes: return FentevoV7Definitions.ADDRESS_KEY_TYPES;
+				default: throw new FentevoExceptionBadData("Table " + table.ToString() + " has no address over the V7 protocol.");
+			}
+		}
+
 		public override byte[] MemoryRead(SDKV9Table table, int offset, int length, TaskProgress progress = null) {
 			int address = TranslateV9TableToV7Address(table) + offset;
 			return MemoryRead(address, length);
@@ -1113,10 +1128,8 @@ namespace PelmeRia.Controllers.V7 {
 		}
 		public void SetCardValidDate(string card, DateTime date) {
 			int index = FindCard(card);
-			if (index > 0) {
-				if (FentevoDevices.V7to9Controllers.Contains(this.connectedControllerType)) {
-					index += FentevoV7Definitions.ADDRESS_USERS;
-				}
+			if (index >= 0) {
+				index += FentevoV7Definitions.ADDRESS_USERS;
 				int size1 = 9;
 				byte[] record = MemoryRead(index, size1);
 				string cardOnController = ((record[0] << 16) + (record[1] << 8) + record[2]).ToString();
