@@ -173,7 +173,7 @@ namespace PelmeRia.Controllers.V9
             MemoryWrite(SDKV9Table.tSystemStatus, _Definitions.DefApplication.GetAddressOf("PresentCounter"), BitConverter.GetBytes(count));
         }
 
-        public void SetTime(DateTime now, bool checkLastSetTime)
+        public void SetTime(DateTime now, bool checkLastSetTime = false)
         {
             if (!FentevoDevices.IsRTCController(connectedControllerType))
             {

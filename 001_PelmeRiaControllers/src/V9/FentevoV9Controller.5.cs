@@ -63,12 +63,12 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         {
             throw new FentevoException("WiFi password is missing!.");
         }
-        var addrSSID = _DefinitionsV9.DefKeys.GetAddressOf("WifiSSID");
-        var lengthSSID = _DefinitionsV9.DefKeys.GetLengthOf("WifiSSID");
+        var addrSSID = _Definitions.DefKeys.GetAddressOf("WifiSSID");
+        var lengthSSID = _Definitions.DefKeys.GetLengthOf("WifiSSID");
         var ssidBytes = Encoding.UTF8.GetBytes(ssid);
 
-        var addrWiFiPassword = _DefinitionsV9.DefKeys.GetAddressOf("WifiPassword");
-        var lengthWiFiPassword = _DefinitionsV9.DefKeys.GetLengthOf("WifiPassword");
+        var addrWiFiPassword = _Definitions.DefKeys.GetAddressOf("WifiPassword");
+        var lengthWiFiPassword = _Definitions.DefKeys.GetLengthOf("WifiPassword");
         var passwordBytes = Encoding.UTF8.GetBytes(password);
         if (ssidBytes.Length > lengthSSID)
         {

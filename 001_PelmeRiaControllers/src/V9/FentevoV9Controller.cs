@@ -57,7 +57,6 @@ namespace PelmeRia.Controllers.V9
             Logger.LogMessage(msgLevel, "Device: " + device + " " + msg, "", function, e, dbgLevel);
         }
 
-        private static IMessageLog Logger;
 
         private bool RTCBatteryWasEmpty = false;
 
@@ -625,7 +624,7 @@ namespace PelmeRia.Controllers.V9
                         commercialName_Card = (byte)this._Definitions.DefApplication.GetValue(dResult, "CommercialName_Card");
                         break;
                     case "CommercialName_DeviceType":
-                        commercialName_DeviceType = (byte)this._Definitions.DefApplication.GetValue("CommercialName_DeviceType");
+                        commercialName_DeviceType = (byte)this._Definitions.DefApplication.GetValue(dResult, "CommercialName_DeviceType");
                         break;
                     case "CommercialName_SubdeviceType":
                         commercialName_SubdeviceType = (byte)this._Definitions.DefApplication.GetValue(dResult, "CommercialName_SubdeviceType");
