@@ -26,6 +26,8 @@ namespace PelmeRia.Stubs
         private readonly bool _V9Firmware;
         private readonly Queue<byte[]> _Events = new Queue<byte[]>();
         private readonly Queue<byte> _Output = new Queue<byte>();
+        /// <summary>Set by a write at the factory-defaults address: the next reset restores the factory address.</summary>
+        private bool _FactoryOnReset;
 
         /// <summary>A controller of the model (see FentevoDevices) with the given identity, at the given address.</summary>
         public FentevoV7Device(string model, int major, int minor, int build, byte memoryCapacity, DateTime time, byte address)
@@ -111,6 +113,9 @@ namespace PelmeRia.Stubs
             switch (payload[0])
             {
                 case 1: // reset
+                    if (_FactoryOnReset) Memory[AddressLocation] = FentevoDevices.GetDefaultAddress(_Kind);
+                    _FactoryOnReset = false;
+                    return new byte[0];
                 case FentevoV7Command.COMMAND_PING:
                     return new byte[0];
                 case 3:
@@ -153,19 +158,22 @@ namespace PelmeRia.Stubs
             return (Field(layout, payload, "A2") << 16) | (Field(layout, payload, "A1") << 8) | Field(layout, payload, "A0");
         }
 
-        /// <summary>Stores the data; a write of the function record runs the function, one at the factory-defaults address restores the factory address.</summary>
+        /// <summary>
+        /// Stores the data. Writing the function record runs the function: factory defaults and format restore
+        /// the factory address at once. A write at the factory-defaults address restores it at the next reset.
+        /// </summary>
         private byte[]? WriteMemory(int address, byte[] data)
         {
             if (address + data.Length > MEMORY_SIZE) return null;
             data.CopyTo(Memory, address);
             int function = D.ADDRESS_FUNCTION + _Definitions.DefExecuteFunction.GetAddressOf("Function");
-            bool factory = address <= D.ADDRESS_FACTORY_DEFAULTS && D.ADDRESS_FACTORY_DEFAULTS < address + data.Length;
             if (address <= function && function < address + data.Length)
             {
                 var run = (D.FentevoTerminalFunctions)Memory[function];
-                factory = run == D.FentevoTerminalFunctions.FUNCTION_SET_FACTORY_DEFAULTS || run == D.FentevoTerminalFunctions.FUNCTION_FORMAT;
+                if (run == D.FentevoTerminalFunctions.FUNCTION_SET_FACTORY_DEFAULTS || run == D.FentevoTerminalFunctions.FUNCTION_FORMAT)
+                    Memory[AddressLocation] = FentevoDevices.GetDefaultAddress(_Kind);
             }
-            if (factory) Memory[AddressLocation] = FentevoDevices.GetDefaultAddress(_Kind);
+            _FactoryOnReset |= address <= D.ADDRESS_FACTORY_DEFAULTS && D.ADDRESS_FACTORY_DEFAULTS < address + data.Length;
             return new byte[0];
         }
 
