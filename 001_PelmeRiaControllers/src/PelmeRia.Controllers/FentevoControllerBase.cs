@@ -104,9 +104,19 @@ namespace PelmeRia.Controllers
 
         public abstract byte[] MemoryRead(SDKV9Table table, int offset, int length, TaskProgress? progress = null);
 
+        /// <summary>
+        /// Writes the memory in packets of the largest payload, each through the controller's own write,
+        /// which a controller overrides with its line's write.
+        /// </summary>
         public virtual void MemoryWrite(SDKV9Table table, int offset, byte[] memory, TaskProgress? progress = null)
         {
-            throw new NotSupportedException($"{GetType().Name} cannot write table {table}.");
+            int packetLength = GetPacketLength(0);
+            for (int done = 0; done < memory.Length; done += packetLength)
+            {
+                MemoryWrite(table, offset + done, FentevoByteTable.GetSubArray(memory, done, Math.Min(packetLength, memory.Length - done)));
+                progress?.Report(100 * done / memory.Length);
+            }
+            progress?.Complete();
         }
 
         /// <summary>Address of the card's record in the users table, or -1.</summary>
@@ -193,9 +203,8 @@ namespace PelmeRia.Controllers
         {
             get
             {
-                bool v7Settings = connectedControllerProtocol == CommunicationProtocol.simple
-                                  && (controllerType == ControllerType.V7 || controllerType == ControllerType.KEY_MANAGER);
-                return v7Settings ? V7Layouts.DefSettings : V7Layouts.V9DefSettings;
+                bool v9Settings = this is FentevoV9Controller || FentevoDevices.V7to9Controllers.Contains(controllerType);
+                return v9Settings ? V7Layouts.V9DefSettings : V7Layouts.DefSettings;
             }
         }
 
@@ -278,10 +287,10 @@ namespace PelmeRia.Controllers
             connectedControllerProtocol = protocol;
         }
 
-        /// <summary>Firmware 9 and later applies written data at once; older firmware needs a commit.</summary>
+        /// <summary>Firmware 9 and the V9 protocol apply written data at once; older firmware needs a commit.</summary>
         protected void SetConnectedControllerCommitOptions()
         {
-            connectedControllerRequiresCommit = connectedControllerVersion < 90000;
+            connectedControllerRequiresCommit = connectedControllerProtocol == CommunicationProtocol.simple && connectedControllerVersion < 90000;
         }
 
         protected void SetConnectedControllerDescriptor()
@@ -343,7 +352,7 @@ namespace PelmeRia.Controllers
             int address = FindCard(cardId);
             if (address < 0)
                 return 0;
-            bool v9 = connectedControllerProtocol == CommunicationProtocol.V9;
+            bool v9 = this is FentevoV9Controller;
             FentevoByteTable layout = v9 ? V9Layouts.DefUsers : V7Layouts.DefUser;
             string item = v9 ? "FlagsAPBStatus" : "InOut";
             layout.FirstRecord();

@@ -109,6 +109,7 @@ namespace PelmeRia.Controllers
         {
             new FentevoControllerDescriptor("REG7", ControllerType.V7, ControllerKind.Controller, ScreenResoluton.NOT_SCREEN, 4, 1, 254),
             new FentevoControllerDescriptor("POP7", ControllerType.V7, ControllerKind.Terminal, ScreenResoluton.NOT_SCREEN, 2, 1, 254),
+            new FentevoControllerDescriptor("KEY7", ControllerType.KEY_MANAGER, ControllerKind.Controller, ScreenResoluton.NOT_SCREEN, 1, 1, 254),
             new FentevoControllerDescriptor("2TRM", ControllerType.V7_V9, ControllerKind.Terminal, ScreenResoluton.QVGA, 2, 1, 254),
             new FentevoControllerDescriptor("9Y0", ControllerType.V9, ControllerKind.Controller, ScreenResoluton.NONE, 4, 1, 254, CommercialNames[0]),
             new FentevoControllerDescriptor("9Y1", ControllerType.V9, ControllerKind.Terminal, ScreenResoluton.QVGA, 2, 1, 254, CommercialNames[1]),

@@ -212,6 +212,10 @@ namespace PelmeRiaControllers.Tests.V7
             v7.Controller.Format();
             Assert.Equal(new byte[] { 0, 0 }, v7.Bytes(D.ADDRESS_FACTORY_DEFAULTS, 2));
             Assert.Equal((1, 1), (v7.Device.Address, v7.Controller.Address));
+
+            var keyManager = new V7Rig("KEY7");
+            keyManager.Controller.GetKeyManagerStatus();
+            Assert.Equal(44, keyManager.Function);
         }
 
         [Fact]
