@@ -23,7 +23,8 @@ run()
 
 run dotnet build 002_CodeksServiceManager/example
 run xvfb-run -a dotnet test 002_CodeksServiceManager/tests
-[ -f 001_PelmeRiaControllers/tests/PelmeRiaControllers.Tests.csproj ] && run dotnet test 001_PelmeRiaControllers/tests
+run dotnet build 001_PelmeRiaControllers/example
+run dotnet test 001_PelmeRiaControllers/tests
 
 echo "$passed passed, $failed failed"
 exit $status
