@@ -760,7 +760,7 @@ namespace PelmeRia.Controllers.V9
             }
 
             int maxReaders = Math.Min(this.connectedControllerDescriptor.maxReaders, 16);
-            for (int i = 1; i < maxReaders; i++)
+            for (int i = 1; i <= maxReaders; i++)
             {
                 GetReaderStateFromDevice(i);
             }
