@@ -165,14 +165,14 @@ namespace CodeksServiceManager
 
 		bool SaveCertificateCodeksService()
 		{
-			string selectedProtocol = comboBoxProtocol.SelectedItem.ToString().ToLower();   // "http" or "https"
-			string subjectName = string.Empty;
-
 			if (!File.Exists(appSettingsPath))
 			{
 				MessageBox.Show("appsettings.json not found!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
+
+			string selectedProtocol = comboBoxProtocol.SelectedItem.ToString().ToLower();   // "http" or "https"
+			string subjectName = string.Empty;
 
 			JObject appSettings;
 			using (StreamReader reader = new StreamReader(appSettingsPath))

@@ -129,7 +129,7 @@ namespace CodeksServiceManager.Tests
 		{
 			File.Delete(appSettingsPath);
 
-			ShowDialog(CertificateUsage.CodeksService, form => Save(form, "HTTP", 1));
+			Assert.Equal(DialogResult.Cancel, ShowDialog(CertificateUsage.CodeksService, form => Find<Button>(form, "bSave").PerformClick()));
 
 			Assert.Equal(new[] { "Failed to retrieve the client URL from configuration.", "appsettings.json not found!" }, messages);
 			Assert.False(File.Exists(appSettingsPath));
