@@ -73,6 +73,8 @@ namespace PelmeRiaControllers.Tests
             Assert.Equal(0x85, data[19]);
             table.SetValue(data, "Flag", false);
             Assert.Equal(0x81, data[19]);
+            table.SetValue(data, "Flag", "1");
+            Assert.Equal(0x85, data[19]);
         }
 
         [Fact]

@@ -249,7 +249,8 @@ namespace Fentevo.FentevoLib.Utils
 
         /// <summary>
         /// The bytes that <paramref name="value"/> puts at <paramref name="pos"/>. Numbers are
-        /// cut to the item's width; true sets all bits of the item.
+        /// cut to the item's width; true sets all bits of the item, and any non-zero value sets
+        /// an item whose mask is a single bit.
         /// </summary>
         private byte[] Encode(FentevoByteTableItem item, object value, byte[] data, int pos, bool whole)
         {
@@ -276,7 +277,8 @@ namespace Fentevo.FentevoLib.Utils
                 case FentevoDataTypes.DWORD:
                     return EncodeNumber(ToNumber(value), 4);
                 default:
-                    byte b = (byte)ToNumber(value);
+                    ulong number = ToNumber(value);
+                    byte b = (item.Mask & (item.Mask - 1)) == 0 && number != 0 ? (byte)0xFF : (byte)number;
                     if (item.Mask == 0xFF) return new[] { b };
                     byte old = pos < data.Length ? data[pos] : (byte)0;
                     return new[] { (byte)((old & ~item.Mask) | (b & item.Mask)) };

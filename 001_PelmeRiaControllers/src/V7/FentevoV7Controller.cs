@@ -586,7 +586,7 @@ namespace PelmeRia.Controllers.V7 {
 
 			structures = structures.FindAll(s => afGroupAdd || s.Group != afGroupId);
 
-			int intervalsCountInStruct = structures.Max(s => (int?)s.IntervalIds.Count).GetValueOrDefault();
+			int intervalsCountInStruct = structures.Select(s => s.IntervalIds.Count).Concat(options.AutomaticFunctions.Select(f => f.Intervals.Select(i => new Tuple<int, int>(i.Item1, i.Item5)).Distinct().Count())).DefaultIfEmpty().Max();
 			if (intervalsCountInStruct > 255) throw new FentevoExceptionBadData("Too many time intervals in a single structure (" + intervalsCountInStruct.ToString() + " > " + 255 + ")");
 			int structureSize = _Definitions.DefStructure.GetAddressOf("Intervals") + intervalsCountInStruct;
 			int structsCount = structures.Count + options.AutomaticFunctions.Count;
@@ -1422,7 +1422,7 @@ namespace PelmeRia.Controllers.V7 {
 		public List<FentevoData> GetStructures() {
 			List<FentevoData> structures = new List<FentevoData>();
 			FentevoData settings = GetSettings();
-			int intervalsCountInStruct = Convert.ToInt32(settings.Get("TimeRecLng"));
+			int intervalsCountInStruct = Convert.ToInt32(settings.Get("TimeRecLng")) - (FentevoDevices.V7to9Controllers.Contains(this.controllerType) ? 6 : 0);
 			int structureLength = 6 + intervalsCountInStruct;
 			int maxStructuresPerMemoryRead = 20;
 			byte[] record = MemoryRead(FentevoV7Definitions.ADDRESS_STRUCTURES, maxStructuresPerMemoryRead * structureLength);

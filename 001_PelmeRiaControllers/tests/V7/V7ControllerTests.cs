@@ -121,7 +121,10 @@ namespace PelmeRiaControllers.Tests.V7
         public void SetDataWritesUsersStructuresIntervalsAndNames()
         {
             var rig = new V7Rig("2TRM", minor: 3, build: 11, cardLng: 24);
-            rig.Controller.SetData(V7Rig.Options(), new TaskProgress());
+            ControllerSetDataOptions options = V7Rig.Options();
+            options.Intervals[Tuple.Create(2, 5, 0, 0, 0)] = new PelmeRiaTimeInterval { Id = 2, From = DateTime.Today, To = DateTime.Today.AddHours(1), Sunday = true };
+            options.AutomaticFunctions[0].Intervals.Add(Tuple.Create(2, 5, 0, 0, 0));
+            rig.Controller.SetData(options, new TaskProgress());
 
             byte[] bob = rig.Bytes(D.ADDRESS_USERS, 24), ana = rig.Bytes(D.ADDRESS_USERS + 24, 24);
             Assert.Equal(new byte[] { 0, 1, 0x2C, 1, 0x04, 0 }, bob[..6]);
@@ -131,27 +134,30 @@ namespace PelmeRiaControllers.Tests.V7
             Assert.Equal(Encoding.Unicode.GetBytes("BOB"), rig.Bytes(D.V9_ADDRESS_NAMES, 6));
             Assert.Equal(Encoding.Unicode.GetBytes("ANA"), rig.Bytes(D.V9_ADDRESS_NAMES + 32, 6));
 
-            Assert.Equal(new byte[] { 1, 0, 1, 1, 0, 1, 1, 0, 0, 2, 2, 0, 5, 1, 0xFF }, rig.Bytes(D.ADDRESS_STRUCTURES, 15));
-            Assert.Equal(7, rig.Device.Memory[rig.SettingsAddress("TimeRecLng")]);
+            Assert.Equal(new byte[] { 1, 0, 1, 1, 0, 1, 1, 0, 0, 0, 2, 2, 0, 5, 1, 2, 0xFF }, rig.Bytes(D.ADDRESS_STRUCTURES, 17));
+            Assert.Equal(8, rig.Device.Memory[rig.SettingsAddress("TimeRecLng")]);
             Assert.Equal(new byte[] { 1, 0xE0, 3, 0xDE, 0, 0x11 }, rig.Bytes(D.ADDRESS_TIMES, 6));
         }
 
         [Fact]
         public void GetUsersAndGetStructuresReadBackWhatSetDataWrote()
         {
-            var rig = new V7Rig(cardLng: 24);
-            rig.Controller.SetData(V7Rig.Options());
+            foreach (string model in new[] { "REG7", "2TRM" })
+            {
+                var rig = new V7Rig(model, cardLng: 24);
+                rig.Controller.SetData(V7Rig.Options());
 
-            List<FentevoData> users = rig.Controller.GetUsers();
-            Assert.Equal(new[] { "300", "66051" }, users.Select(u => u["Card"]));
-            Assert.Equal("True", users[0]["Lost"]);
-            Assert.Equal("BOB", users[0]["Name"].Trim());
-            Assert.Equal(("1", "True", "7", "ANA"), (users[1]["Group"], users[1]["Master"], users[1]["LinkCode"], users[1]["Name"].Trim()));
-            Assert.Equal(new DateTime(2030, 5, 17).ToString(), users[1]["ValidTill"]);
+                List<FentevoData> users = rig.Controller.GetUsers();
+                Assert.Equal(new[] { "300", "66051" }, users.Select(u => u["Card"]));
+                Assert.Equal("True", users[0]["Lost"]);
+                Assert.Equal("BOB", users[0]["Name"].Trim());
+                Assert.Equal(("1", "True", "7", "ANA"), (users[1]["Group"], users[1]["Master"], users[1]["LinkCode"], users[1]["Name"].Trim()));
+                Assert.Equal(new DateTime(2030, 5, 17).ToString(), users[1]["ValidTill"]);
 
-            List<FentevoData> structures = rig.Controller.GetStructures();
-            Assert.Equal(("1", "1", "1", "1", "1, "), (structures[0]["GroupL"], structures[0]["ReaderL"], structures[0]["ReaderH"], structures[0]["Function"], structures[0]["Intervals"]));
-            Assert.Equal(("2", "5"), (structures[1]["ReaderL"], structures[1]["Function"]));
+                List<FentevoData> structures = rig.Controller.GetStructures();
+                Assert.Equal(("1", "1", "1", "1", "1, "), (structures[0]["GroupL"], structures[0]["ReaderL"], structures[0]["ReaderH"], structures[0]["Function"], structures[0]["Intervals"]));
+                Assert.Equal(("0", "2", "5", "1, "), (structures[1]["GroupL"], structures[1]["ReaderL"], structures[1]["Function"], structures[1]["Intervals"]));
+            }
         }
 
         [Fact]
