@@ -220,11 +220,11 @@ namespace PelmeRia.Controllers
             return result;
         }
 
-        /// <summary>Settings of the finger readers, as the controller was added with them.</summary>
+        /// <summary>Settings of the finger readers and the card number length, as the controller was added with them.</summary>
         protected FentevoData GetFingerSettings()
         {
             FentevoData result = new FentevoData();
-            foreach (var item in InitSettings.Where(s => s.Key.StartsWith("Finger", StringComparison.Ordinal)))
+            foreach (var item in InitSettings.Where(s => s.Key.StartsWith("Finger", StringComparison.Ordinal) || s.Key == "CardNumberLength"))
                 result.Set(item.Key, item.Value);
             return result;
         }

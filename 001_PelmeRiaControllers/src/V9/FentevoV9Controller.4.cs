@@ -236,17 +236,15 @@ namespace PelmeRia.Controllers.V9
                 var minutes = (int)date.TimeOfDay.TotalMinutes;
                 minutes *= 2;
 
-                var dataOffset = minutes - recSize;
+                var dataOffset = minutes + 2 - recSize;
 
                 if (dataOffset < 0)
                 {
-                    var c = (int)Math.Max(date.TimeOfDay.TotalMinutes, 1) * 2;
-
-                    var morningOffset = (int)date.TimeOfDay.TotalMinutes * 2;
+                    var c = ((int)date.TimeOfDay.TotalMinutes + 1) * 2;
 
                     var nightRecSize = recSize - c;
 
-                    byte[] parts = MemoryRead(SDKV9Table.SmartHouse30, initialOffsetInTable + morningOffset, c);
+                    byte[] parts = MemoryRead(SDKV9Table.SmartHouse30, initialOffsetInTable, c);
                     byte[] rest = MemoryRead(SDKV9Table.SmartHouse30, initialOffsetInTable + recordSize - nightRecSize, nightRecSize);
 
                     data = new byte[recSize];
