@@ -240,7 +240,7 @@ namespace PelmeRia.Controllers.V9
 
                 if (dataOffset < 0)
                 {
-                    var c = ((int)date.TimeOfDay.TotalMinutes + 1) * 2;
+                    var c = minutes + 2;
 
                     var nightRecSize = recSize - c;
 
