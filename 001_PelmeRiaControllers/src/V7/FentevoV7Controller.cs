@@ -1498,6 +1498,7 @@ namespace PelmeRia.Controllers.V7 {
 			} catch (Exception e) {
 				Log(Message.ERROR, "Error uploading firmware: " + e.Message + "\n" + e.InnerException?.ToString(), "FirmwareUpload", "");
 				progress?.Fail(e.Message);
+				if (progress == null) throw;
 				return;
 			}
 		}

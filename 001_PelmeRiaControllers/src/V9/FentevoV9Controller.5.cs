@@ -95,7 +95,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
       tblDynamicSmartHouseData.LoadData(bufferLow, 0);
 
       int previousTableRecordAddress = 0;
-      while (tblDynamicSmartHouseData.Address > 0 && tblDynamicSmartHouseData.Address <= 255 && tblDynamicSmartHouseData.Address != previousTableRecordAddress || tblDynamicSmartHouseData.Routine > 0)
+      while (tblDynamicSmartHouseData.Address > 0 && tblDynamicSmartHouseData.Address <= 255 && (tblDynamicSmartHouseData.Address != previousTableRecordAddress || tblDynamicSmartHouseData.Routine > 0))
       {
           var temperatureMeasured = Math.Round(tblDynamicSmartHouseData.TempMeasured / 10.0, 1);
           var lightMeasured = tblDynamicSmartHouseData.LightMeasured / 10.0;

@@ -538,7 +538,7 @@ namespace PelmeRia.Controllers.V9
 
             foreach (var item in this._Definitions.DefApplication.GetTableItems())
             {
-                string value = string.Empty;
+                string value = result.Get(item.Key);
 
                 switch (item.Key)
                 {

@@ -318,6 +318,9 @@ namespace PelmeRiaControllers.Tests.V7
             Assert.True(progress.IsCompleted);
             Assert.Equal(new[] { 98, 99, 100 }, reported.TakeLast(3));
             Assert.Equal("90712", rig.Controller.ToDiscovery().Version);
+
+            // Without a progress to report to, a failed upload throws: the image's end lies past the device's memory.
+            Assert.Throws<FentevoExceptionCommunication>(() => new V7Rig().Controller.FirmwareUpload(new byte[FentevoV7Device.MEMORY_SIZE - D.ADDRESS_FIRMWARE + 1]));
         }
 
         [Fact]
