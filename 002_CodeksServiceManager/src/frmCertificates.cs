@@ -316,6 +316,7 @@ namespace CodeksServiceManager
 				commandResult += process.StandardOutput.ReadLine() + "\n";
 			}
 			process.WaitForExit();
+			process.Dispose();
 
 			return commandResult.Contains("SSL Certificate successfully added");//return true on success
 		}
@@ -341,6 +342,7 @@ namespace CodeksServiceManager
 				commandResult += process.StandardOutput.ReadLine();
 			}
 			process.WaitForExit();
+			process.Dispose();
 
 			return commandResult.Contains("SSL Certificate successfully deleted");
 		}
@@ -373,6 +375,7 @@ namespace CodeksServiceManager
 				commandResult += line;
 			}
 			process.WaitForExit();
+			process.Dispose();
 			return certificateHashes;
 		}
 	}
