@@ -173,7 +173,7 @@ namespace PelmeRia.Controllers.V9
 
         public void SetKeyTypes(FentevoData settings)
         {
-            Log(Message.DebugProtocol, "Table KeyTypes cleared", "SetData", DeviceId);
+            Log(Message.DEBUG, "Table KeyTypes cleared", "SetData", DeviceId);
 
             byte[] buffer = new byte[_Definitions.DefKeyTypes.GetRecordSize()];
             for (int i = 0; i < buffer.Length; i++)
@@ -205,7 +205,7 @@ namespace PelmeRia.Controllers.V9
 
             }
             MemoryWrite(SDKV9Table.KeyTypes, 0, buffer);
-            Log(Message.DebugProtocol, $"{nameof(SetKeyTypes)} completed!", nameof(SetKeyTypes), DeviceId);
+            Log(Message.DEBUG, $"{nameof(SetKeyTypes)} completed!", nameof(SetKeyTypes), DeviceId);
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace PelmeRia.Controllers.V9
         public List<SensorDataValue> GetSmartHouseSensorData(MeasuringQuantities table, int variableRow, int recOffset)
         {
 
-            Log(Message.DebugProtocol, "GetSmartHouseSensorData IN", nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData IN", nameof(GetSmartHouseSensorData), DeviceId);
 
             var smartHouseData = new TblSensors();
 
@@ -265,7 +265,7 @@ namespace PelmeRia.Controllers.V9
 
             }
 
-            Log(Message.DebugProtocol, "GetSmartHouseSensorData - VariableRow:" + variableRow + ",Read:" + data.Length, nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData - VariableRow:" + variableRow + ",Read:" + data.Length, nameof(GetSmartHouseSensorData), DeviceId);
 
             var todayMinutes = data.Length / 2;
             var minutesFromMidnight = (int)date.TimeOfDay.TotalMinutes;
@@ -275,7 +275,7 @@ namespace PelmeRia.Controllers.V9
 
             var yesterdayStartIndex = (todayMinutes * 2) - (yesterdayMinutesBeforeMidnight * 2);
 
-            Log(Message.DebugProtocol, "GetSmartHouseSensorData - yesterdayMinutes:" + yesterdayMinutesBeforeMidnight + ",yesterdayStartIndex:" + yesterdayStartIndex, nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData - yesterdayMinutes:" + yesterdayMinutesBeforeMidnight + ",yesterdayStartIndex:" + yesterdayStartIndex, nameof(GetSmartHouseSensorData), DeviceId);
 
             // Yesterday data
             for (int i = yesterdayStartIndex; i < data.Length; i += 2)
@@ -285,7 +285,7 @@ namespace PelmeRia.Controllers.V9
 
                 parsedData.Add(sensorData);
             }
-            Log(Message.DebugProtocol, "GetSmartHouseSensorData - YesterdayData:" + parsedData.Count + ",WithValues:" + parsedData.Where(x => x > 0).Count(), nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData - YesterdayData:" + parsedData.Count + ",WithValues:" + parsedData.Where(x => x > 0).Count(), nameof(GetSmartHouseSensorData), DeviceId);
 
             // Today data
             for (int i = 0; i < yesterdayStartIndex; i += 2)
@@ -296,7 +296,7 @@ namespace PelmeRia.Controllers.V9
                 parsedData.Add(sensorData);
             }
 
-            Log(Message.DebugProtocol, "GetSmartHouseSensorData - AllData:" + parsedData.Count + ",WithValues:" + parsedData.Where(x => x > 0).Count(), nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData - AllData:" + parsedData.Count + ",WithValues:" + parsedData.Where(x => x > 0).Count(), nameof(GetSmartHouseSensorData), DeviceId);
 
             var smartHouseDestinationData = new List<SensorDataValue>();
 
@@ -328,16 +328,16 @@ namespace PelmeRia.Controllers.V9
             if (recOffset > 0)
             {
 
-                Log(Message.DebugProtocol, "GetSmartHouseSensorData - Data for variableRow:" + variableRow, nameof(GetSmartHouseSensorData), DeviceId);
+                Log(Message.DEBUG, "GetSmartHouseSensorData - Data for variableRow:" + variableRow, nameof(GetSmartHouseSensorData), DeviceId);
 
                 foreach (var c in smartHouseDestinationData)
                 {
-                    Log(Message.DebugProtocol, "GetSmartHouseSensorData - Time=" + c.Time + ", Value=" + c.Value + ", MeasuringQuantity=" + c.MeasuringQuantity, nameof(GetSmartHouseSensorData), DeviceId);
+                    Log(Message.DEBUG, "GetSmartHouseSensorData - Time=" + c.Time + ", Value=" + c.Value + ", MeasuringQuantity=" + c.MeasuringQuantity, nameof(GetSmartHouseSensorData), DeviceId);
                 }
 
             }
 
-            Log(Message.DebugProtocol, "GetSmartHouseSensorData OUT", nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData OUT", nameof(GetSmartHouseSensorData), DeviceId);
 
             return smartHouseDestinationData;
         }
@@ -349,13 +349,13 @@ namespace PelmeRia.Controllers.V9
         /// <param name="recOffset">Offset to latest record (-1=previous, 0=latest)</param>
         public PelmeRiaSensorData GetSensorData(MeasuringQuantities table, int recOffset)
         {
-            Log(Message.DebugProtocol, "GetSensorData IN", nameof(GetSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSensorData IN", nameof(GetSensorData), DeviceId);
             PelmeRiaSensorData result = new PelmeRiaSensorData();
             // Read current data position
             int offset = getTableCurrentRecord(table, _Definitions.DefSensorRecord.GetRecordSize());
             if (offset < 0)
             {
-                Log(Message.DebugProtocol, "Can't read sensor data, table " + table + " not initialized", nameof(GetSensorData), DeviceId);
+                Log(Message.DEBUG, "Can't read sensor data, table " + table + " not initialized", nameof(GetSensorData), DeviceId);
                 return result;
             }
 
@@ -415,7 +415,7 @@ namespace PelmeRia.Controllers.V9
                 db.NextRecord();
             }
 
-            Log(Message.DebugProtocol, "GetSensorData OUT", nameof(GetSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSensorData OUT", nameof(GetSensorData), DeviceId);
 
             return result;
         }
@@ -527,7 +527,7 @@ namespace PelmeRia.Controllers.V9
 
         private void SetCounterShownData()
         {
-            Log(Message.DebugFunctionIn, "IN", nameof(SetCounterShownData), "");
+            Log(Message.DEBUG, "IN", nameof(SetCounterShownData), "");
             byte[] data = MemoryRead(SDKV9Table.FormatTextBoxes, 0,
                 _Definitions.DefFormatTextBox.GetRecordSize()*24);
             List<KeyValuePair<int, byte[]>> inputSettings = new List<KeyValuePair<int, byte[]>>();
@@ -575,20 +575,20 @@ namespace PelmeRia.Controllers.V9
             }
             WaitForController(30000);
             base.MemoryWrite(SDKV9Table.FormatTextBoxes, 0, data);
-            Log(Message.DebugProtocol, "Format text boxes written.", nameof(SetCounterShownData), DeviceId);
+            Log(Message.DEBUG, "Format text boxes written.", nameof(SetCounterShownData), DeviceId);
         }
 
         public void SetCounterValue(ushort counterId, int counterValue)
         {
-            Log(Message.DebugProtocol, " FentevoV9Controller SetCounterValue " + counterId + " IN  ", nameof(SetCounterValue), DeviceId);
+            Log(Message.DEBUG, " FentevoV9Controller SetCounterValue " + counterId + " IN  ", nameof(SetCounterValue), DeviceId);
             var t = _CommunicationLine.SetCounter(this.Address, _Param, (byte)counterId, counterValue);
             CheckReply(t);
-            Log(Message.DebugProtocol, " FentevoV9Controller SetCounterValue " + counterId + " OUT  ", nameof(SetCounterValue), DeviceId);
+            Log(Message.DEBUG, " FentevoV9Controller SetCounterValue " + counterId + " OUT  ", nameof(SetCounterValue), DeviceId);
         }
 
         public void SetEventOffset(int offset)
         {
-            Log(Message.DebugProtocol, "Set event offset to " + offset + " IN", nameof(SetEventOffset), DeviceId);
+            Log(Message.DEBUG, "Set event offset to " + offset + " IN", nameof(SetEventOffset), DeviceId);
 
             byte[] longAccessBuffer = new byte[_Definitions.DefExecute.GetRecordSize()];
             _Definitions.DefExecute.SetValue(ref longAccessBuffer, nameof(_Definitions.DefExecute.Reader), 1);
@@ -599,7 +599,7 @@ namespace PelmeRia.Controllers.V9
             _Definitions.DefExecute.SetValue(ref longAccessBuffer, nameof(_Definitions.DefExecute.LastEventOffset), offset);
             base.MemoryWrite(SDKV9Table.Execute, 0, longAccessBuffer);
 
-            Log(Message.DebugProtocol, "Set event offset to " + offset + " OUT", nameof(SetEventOffset), DeviceId);
+            Log(Message.DEBUG, "Set event offset to " + offset + " OUT", nameof(SetEventOffset), DeviceId);
         }
 
         public PhysicalAddress GetWiFiMacAddress()
@@ -611,7 +611,7 @@ namespace PelmeRia.Controllers.V9
             
             if (buffer is null)
             {
-                Log(Message.DebugV1, "WiFi MAC address unavailable, buffer is null", nameof(GetWiFiMacAddress), DeviceId);
+                Log(Message.DEBUG, "WiFi MAC address unavailable, buffer is null", nameof(GetWiFiMacAddress), DeviceId);
                 return PhysicalAddress.None;
             }
             
@@ -627,7 +627,7 @@ namespace PelmeRia.Controllers.V9
             }
             catch
             {
-                Log(Message.DebugV2, "Unable to parse WiFi MAC address: " + s2, nameof(GetWiFiMacAddress), DeviceId);
+                Log(Message.DEBUG, "Unable to parse WiFi MAC address: " + s2, nameof(GetWiFiMacAddress), DeviceId);
                 return PhysicalAddress.None;
             }
         }
@@ -641,7 +641,7 @@ namespace PelmeRia.Controllers.V9
             
             if (buffer is null)
             {
-                Log(Message.DebugV1, "WiFi SSID unavailable, buffer is null", nameof(GetWiFiMacAddress), DeviceId);
+                Log(Message.DEBUG, "WiFi SSID unavailable, buffer is null", nameof(GetWiFiMacAddress), DeviceId);
                 return string.Empty;
             }
 

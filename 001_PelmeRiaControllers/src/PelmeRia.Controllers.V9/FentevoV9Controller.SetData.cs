@@ -11,7 +11,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         ControllerSetDataOptions options,
         TaskProgress? progress = null)
     {
-        Log(LogMessage.SetData, $"IN for {Name}", nameof(SetData), DeviceId, 3);
+        Log(LogMessage.INFO, $"IN for {Name}", nameof(SetData), DeviceId, 3);
         if (options.Users.Count > 32768)
             throw new FentevoExceptionBadData($"Too many users ({options.Users.Count} > 32768)");
 
@@ -52,7 +52,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         // Checked before any packing, so a type mismatch touches no table.
         if (!(configuredControllerDescriptor.controllerType == connectedControllerType))
         {
-            Log(LogMessage.LogicError, $"SetData failed, configured controller type ({controllerType}) does not match connected controller type ({connectedControllerType}).", nameof(SetData), DeviceId, 1);
+            Log(LogMessage.ERROR, $"SetData failed, configured controller type ({controllerType}) does not match connected controller type ({connectedControllerType}).", nameof(SetData), DeviceId, 1);
             throw new Exception($"SetData failed, configured controller type ({controllerType}) does not match connected controller type ({connectedControllerType}).");
         }
 
@@ -66,18 +66,18 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
             apbEnabled = false;
         if (apbEnabled)
         {
-            Log(LogMessage.Writer, $"Anti pass back support is on.");
+            Log(LogMessage.DEBUG, $"Anti pass back support is on.");
             foreach (var user in options.Users)
             {
                 try
                 {
                     user.AntiPassBackStatus = this.GetAntiPassBackDirection(user.CardID);
-                    Log(LogMessage.Writer, $"Got direction for {user.CardID}: {user.AntiPassBackStatus}");
+                    Log(LogMessage.DEBUG, $"Got direction for {user.CardID}: {user.AntiPassBackStatus}");
                 }
                 catch (Exception ex)
                 {
                     // A failed read keeps the user's existing status and does not stop the upload.
-                    Log(LogMessage.LogicError, $"Could not read card {user.CardID} anti pass back status.", nameof(SetData), DeviceId, 10, ex);
+                    Log(LogMessage.ERROR, $"Could not read card {user.CardID} anti pass back status.", nameof(SetData), DeviceId, 10, ex);
                 }
             }
         }
@@ -323,7 +323,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
 
             // Names and users advance together, so name record i belongs to user record i.
             _Definitions.DefNames.NextRecord();
-            Log(LogMessage.Writer, $"Set user: {user}, Group: {userGroupId}", nameof(SetData), DeviceId, 10);
+            Log(LogMessage.DEBUG, $"Set user: {user}, Group: {userGroupId}", nameof(SetData), DeviceId, 10);
             currentUserProgress += 1;
             // Users take progress 0..10. Count is nonzero inside the loop, so there is no division
             // by zero.
@@ -367,8 +367,8 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         var afGroupAdd = groupsIds.Contains(afGroupId);
         datastruc = optimizer.GetAllStructures();
 
-        Log(LogMessage.Writer, $"Got {datastruc.Count} structures!");
-        Log(LogMessage.Writer, $"Got {optimizer.Groups.Count} groups!");
+        Log(LogMessage.DEBUG, $"Got {datastruc.Count} structures!");
+        Log(LogMessage.DEBUG, $"Got {optimizer.Groups.Count} groups!");
 
         List<Definitions.PelmeRiaTimeInterval> selectedIntervals = [];
         progress?.Report(17, "Preparing structures");
@@ -522,7 +522,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
             _Definitions.DefStructures.NextRecord();
             tr += structureIntervalIndexes.Count;
             usrCount += 1;
-            Log(LogMessage.Writer, $"Structure: {structure}");
+            Log(LogMessage.DEBUG, $"Structure: {structure}");
         }
         // Validation groups are numbered after the highest regular group.
         groupNumber += 1;
@@ -716,35 +716,35 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         this.ClearTable(SDKV9Table.Users);
         progress?.Report(21, "Writing users");
         ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.Users, 0, bufUserUsers, progress?.AttachChildProgress(40));
-        Log(LogMessage.Writer, $"Users written.", nameof(SetData), DeviceId, 10);
+        Log(LogMessage.DEBUG, $"Users written.", nameof(SetData), DeviceId, 10);
         progress?.Report(61, "Clear structures");
         this.WaitForController();
         this.ClearTable(SDKV9Table.AccessControlStructures);
         progress?.Report(63, "Write structures");
         ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.AccessControlStructures, 0, bufUserGroups, null);
-        Log(LogMessage.Writer, $"Structures written.", nameof(SetData), DeviceId, 10);
+        Log(LogMessage.DEBUG, $"Structures written.", nameof(SetData), DeviceId, 10);
         this.WaitForController();
         this.ClearTable(SDKV9Table.AutomaticFunctions);
         progress?.Report(65, "Write auto structures");
         ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.AutomaticFunctions, 0, bufAutoFunctions, null);
-        Log(LogMessage.Writer, $"automatic structures written.", nameof(SetData), DeviceId, 10);
+        Log(LogMessage.DEBUG, $"automatic structures written.", nameof(SetData), DeviceId, 10);
         progress?.Report(67, "Clear time records");
         this.WaitForController();
         this.ClearTable(SDKV9Table.TimeRecords);
         progress?.Report(68, "Write time records");
         ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.TimeRecords, 0, bufTimeRecords, null);
-        Log(LogMessage.Writer, $"Time Records written.", nameof(SetData), DeviceId, 10);
+        Log(LogMessage.DEBUG, $"Time Records written.", nameof(SetData), DeviceId, 10);
         progress?.Report(70, "Clear table names");
         this.WaitForController();
         this.ClearTable(SDKV9Table.UserNames);
         progress?.Report(75, "Write names");
         ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.UserNames, 0, bufUserNames, progress?.AttachChildProgress(20));
-        Log(LogMessage.Writer, $"Names written.", nameof(SetData), DeviceId, 10);
+        Log(LogMessage.DEBUG, $"Names written.", nameof(SetData), DeviceId, 10);
         progress?.Report(95, "Write intervals");
         this.WaitForController();
         // Intervals are written last, after every table that refers to their indexes.
         this.SetTimeIntervals(selectedIntervals);
-        Log(LogMessage.Writer, $"Intervals written.", nameof(SetData), DeviceId, 10);
+        Log(LogMessage.DEBUG, $"Intervals written.", nameof(SetData), DeviceId, 10);
         progress?.Complete();
     }
 }

@@ -27,7 +27,7 @@ namespace PelmeRia.Controllers.V9
             ClearTable(Fentevo.SDK.V9.SDKV9Table.tMasters);
             MemoryWrite(Fentevo.SDK.V9.SDKV9Table.tMasters, 0, bufferMasters);
 
-            Log(Message.Executing, "Masters written.", "ClearMasters", DeviceId);
+            Log(Message.DEBUG, "Masters written.", "ClearMasters", DeviceId);
         }
 
         public void SetOfflineCommands(int systemId, List<PelmeRiaOfflineCommand> offlineCommands)
@@ -122,7 +122,7 @@ namespace PelmeRia.Controllers.V9
                 _Definitions.DefTimeIntervals.SetValue(ref buffer, "Group", interval.SmartHouseTimetableGroup);
 
                 _Definitions.DefTimeIntervals.NextRecord();
-                Log(Message.Executing, $"Set interval {interval.Id} - From: {interval.From:HH:mm}, To: {interval.To:HH:mm}, Function: {interval.Function}", "SetTimeIntervals", DeviceId);
+                Log(Message.DEBUG, $"Set interval {interval.Id} - From: {interval.From:HH:mm}, To: {interval.To:HH:mm}, Function: {interval.Function}", "SetTimeIntervals", DeviceId);
             }
 
             ClearTable(Fentevo.SDK.V9.SDKV9Table.tTimeIntervals);
@@ -145,20 +145,20 @@ namespace PelmeRia.Controllers.V9
                     if (replyStatus == 0)
                     {
                         sw.Stop();
-                        Log(Message.ControllerRecovered, $"Is back after {sw.ElapsedMilliseconds}ms", "WaitForController", DeviceId);
+                        Log(Message.INFO, $"Is back after {sw.ElapsedMilliseconds}ms", "WaitForController", DeviceId);
                         return;
                     }
                     else
                     {
                         Disconnect();
-                        Log(Message.WaitForController, $"ReadTable returned {replyStatus}", "WaitForController", DeviceId);
+                        Log(Message.WARNING, $"ReadTable returned {replyStatus}", "WaitForController", DeviceId);
                     }
                 }
                 System.Threading.Thread.Sleep(PacketRetryDelay);
             }
             sw.Stop();
 
-            Log(Message.CommunicationError, $"Gave up after {sw.ElapsedMilliseconds}ms", "WaitForController", DeviceId);
+            Log(Message.ERROR, $"Gave up after {sw.ElapsedMilliseconds}ms", "WaitForController", DeviceId);
             throw new FentevoExceptionCommunication($"Gave up on controller {DeviceId} after {sw.ElapsedMilliseconds}ms");
         }
 
@@ -234,7 +234,7 @@ namespace PelmeRia.Controllers.V9
                 }
                 catch
                 {
-                    Log(Message.WaitForController, $"Invalid date time data: {Convert.ToHexString(buffer)}", "GetTime", DeviceId, 3);
+                    Log(Message.WARNING, $"Invalid date time data: {Convert.ToHexString(buffer)}", "GetTime", DeviceId, 3);
                     return FentevoDevices.DefaultTime;
                 }
             }
@@ -246,7 +246,7 @@ namespace PelmeRia.Controllers.V9
         }
         byte[] MemoryRead(SDKV9Table table, int offset, int length, int retry, int chunkSize, TaskProgress? progress = null)
         {
-            Log(Message.Executing, $"MemoryRead IN table:{table.ToString()} offset:{offset.ToString()} length:{length.ToString()}", "MemoryRead", DeviceId);
+            Log(Message.DEBUG, $"MemoryRead IN table:{table.ToString()} offset:{offset.ToString()} length:{length.ToString()}", "MemoryRead", DeviceId);
 
             MemoryStream ms = new MemoryStream();
             byte[] packetBuffer;
@@ -303,7 +303,7 @@ namespace PelmeRia.Controllers.V9
                 {
                     Disconnect();
                     DeviceStatus.PacketNumErrorInc();
-                    Log(Message.CommunicationError, $"ReadTable returned {replyStatus} expected {length} retry count {retry - i} on address {Address}", "MemoryPacketWrite", DeviceId);
+                    Log(Message.ERROR, $"ReadTable returned {replyStatus} expected {length} retry count {retry - i} on address {Address}", "MemoryPacketWrite", DeviceId);
                 }
 
                 if (replyStatus >= 0 && replyStatus != length)
@@ -326,7 +326,7 @@ namespace PelmeRia.Controllers.V9
         }
         void MemoryWrite(SDKV9Table table, int offset, byte[] memory, int retry, int chunkSize, TaskProgress? progress = null)
         {
-            Log(Message.Executing, $"MemoryWrite IN table:{table.ToString()} offset:{offset.ToString()} length:{memory.Count().ToString()}", "MemoryRead", DeviceId);
+            Log(Message.DEBUG, $"MemoryWrite IN table:{table.ToString()} offset:{offset.ToString()} length:{memory.Count().ToString()}", "MemoryRead", DeviceId);
 
             byte[] packetBuffer;
 
@@ -374,7 +374,7 @@ namespace PelmeRia.Controllers.V9
                 {
                     Disconnect();
                     DeviceStatus.PacketNumErrorInc();
-                    Log(Message.CommunicationError, $"WriteTable returned {replyStatus} retry count {retry - i} on address {Address}", "MemoryPacketWrite", DeviceId);
+                    Log(Message.ERROR, $"WriteTable returned {replyStatus} retry count {retry - i} on address {Address}", "MemoryPacketWrite", DeviceId);
                 }
 
                 if (i < retry) System.Threading.Thread.Sleep(PacketRetryDelay);
@@ -411,7 +411,7 @@ namespace PelmeRia.Controllers.V9
                 {
                     Disconnect();
                     DeviceStatus.PacketNumErrorInc();
-                    Log(Message.CommunicationError, $"ReWriteTable returned {replyStatus} retry count {retry - i} on address {Address}", "MemoryPacketWrite", DeviceId);
+                    Log(Message.ERROR, $"ReWriteTable returned {replyStatus} retry count {retry - i} on address {Address}", "MemoryPacketWrite", DeviceId);
                 }
 
                 if (i < retry) System.Threading.Thread.Sleep(PacketRetryDelay);
@@ -525,16 +525,16 @@ namespace PelmeRia.Controllers.V9
 
                         readerNumber = 0;
 
-                        Log(Message.Executing, $"Executing FUN_PULSE before keymanager functions to open door", "ExecuteFunction", DeviceId);
+                        Log(Message.DEBUG, $"Executing FUN_PULSE before keymanager functions to open door", "ExecuteFunction", DeviceId);
                         replyStatus = _CommunicationLine.ExecuteFunction(Address, (byte)readerNumber, SDKV9Functions.fun_PULSE, _Param, SDKV9Attributes.atr_NONE);
                         CheckReply(replyStatus);
-                        Log(Message.Executing, $"Executing keymanager function {functionNumber}", "ExecuteFunction", DeviceId);
+                        Log(Message.DEBUG, $"Executing keymanager function {functionNumber}", "ExecuteFunction", DeviceId);
                         replyStatus = _CommunicationLine.ExecuteFunction2(Address, (byte)readerNumber, (SDKV9Functions)functionNumber, _Param, data, dataLength, (SDKV9Attributes)functionAttributes);
                     }
                     else
                     {
                         replyStatus = _CommunicationLine.ExecuteFunction(Address, (byte)readerNumber, (SDKV9Functions)functionNumber, _Param, (SDKV9Attributes)functionAttributes);
-                        Log(Message.Executing, $"Function = {functionNumber}, Attributes = {functionAttributes}, Reader = {readerNumber}, Admin = {adminId}", "ExecuteFunction", DeviceId);
+                        Log(Message.DEBUG, $"Function = {functionNumber}, Attributes = {functionAttributes}, Reader = {readerNumber}, Admin = {adminId}", "ExecuteFunction", DeviceId);
                     }
                     CheckReply(replyStatus);
 
@@ -546,12 +546,12 @@ namespace PelmeRia.Controllers.V9
                     i++;
                     if (i > 3)
                     {
-                        Log(Message.CommunicationError, $"ExecuteFunction failed after {3} retries. Function = {functionNumber}, Attributes = {functionAttributes}, Reader = {readerNumber}", "ExecuteFunction", DeviceId);
+                        Log(Message.ERROR, $"ExecuteFunction failed after {3} retries. Function = {functionNumber}, Attributes = {functionAttributes}, Reader = {readerNumber}", "ExecuteFunction", DeviceId);
                         throw;
                     }
                     else
                     {
-                        Log(Message.CommunicationError, $"ExecuteFunction failed with error: {jex.Message}, retry count {i}", "ExecuteFunction", DeviceId);
+                        Log(Message.ERROR, $"ExecuteFunction failed with error: {jex.Message}, retry count {i}", "ExecuteFunction", DeviceId);
                     }
                 }
             }
@@ -559,16 +559,16 @@ namespace PelmeRia.Controllers.V9
 
         public override int ExecuteMacro2(int Macro2Id)
         {
-            Log(Message.Executing, $" FentevoV9Controller ExecuteMacro2 IN  ", "ExecuteMacro2", DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller ExecuteMacro2 IN  ", "ExecuteMacro2", DeviceId);
             int replyStatus = _CommunicationLine.ExecuteMacro2(Address, 0, (ushort)Macro2Id, 0, new byte[] { }, 0, SDKV9Attributes.atr_NONE);
-            Log(Message.Executing, $" FentevoV9Controller ExecuteMacro2 OUT  ", "ExecuteMacro2", DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller ExecuteMacro2 OUT  ", "ExecuteMacro2", DeviceId);
             CheckReply(replyStatus);
             return replyStatus;
         }
 
         public override int ChangeMacro2(PelmeRia.Definitions.ChangeMacro2Options changeMacro2Options)
         {
-            Log(Message.Executing, $" FentevoV9Controller ChangeMacro2 IN  ", "ChangeMacro2", DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller ChangeMacro2 IN  ", "ChangeMacro2", DeviceId);
             byte fieldToChange = 0;
             List<byte> value = new List<byte>();
 

@@ -29,13 +29,13 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         var bufferLow = MemoryPacketRead(SDKV9Table.LocalTables, 34, MAX_PAYLOAD_SIZE);
         if (bufferLow == null)
         {
-            Log(Message.MessageNr0002,"WiFi AccessPoints unavailable, bufferLow is null", "GetWiFiMacAddress", DeviceId);
+            Log(Message.DEBUG,"WiFi AccessPoints unavailable, bufferLow is null", "GetWiFiMacAddress", DeviceId);
             return new List<AccessPoint>();
         }
         var bufferHigh = MemoryPacketRead(SDKV9Table.LocalTables, 35, MAX_PAYLOAD_SIZE);
         if (bufferHigh == null)
         {
-            Log(Message.MessageNr0002, "WiFi AccessPoints unavailable, bufferHigh is null", "GetWiFiMacAddress", DeviceId);
+            Log(Message.DEBUG, "WiFi AccessPoints unavailable, bufferHigh is null", "GetWiFiMacAddress", DeviceId);
             return new List<AccessPoint>();
         }
         Array.Copy(bufferLow, 0, buffer, 0, bufferLow.Length);
@@ -53,7 +53,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
     {
         
         if (settings.Count == 0) return;
-        Log(Message.MessageNr0006,"UpdateWiFiSettings In ", "UpdateWiFiSettings", DeviceId);
+        Log(Message.DEBUG,"UpdateWiFiSettings In ", "UpdateWiFiSettings", DeviceId);
         
         if (!settings.TryGetValue("WifiSSID", out string ssid) || string.IsNullOrEmpty(ssid))
         {
@@ -83,11 +83,11 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         Buffer.BlockCopy(ssidBytes, 0, wifiSettings, 0, ssidBytes.Length);
         Buffer.BlockCopy(passwordBytes, 0, wifiSettings, lengthSSID, passwordBytes.Length);
         WriteKeys(addrSSID, wifiSettings);
-        Log(Message.MessageNr0006,"UpdateWiFiSettings completed!", "UpdateWiFiSettings",DeviceId);
+        Log(Message.DEBUG,"UpdateWiFiSettings completed!", "UpdateWiFiSettings",DeviceId);
     }
     public List<SmartHouseDeviceStatus> GetSmartHouseStatuses()
     {
-      Log(Message.MessageNr0006,"IN", "GetSmartHouseStatuses", DeviceId);
+      Log(Message.DEBUG,"IN", "GetSmartHouseStatuses", DeviceId);
       var smartHouseDeviceStatuses = new List<SmartHouseDeviceStatus>();
       var tblDynamicSmartHouseData = new TblDynamicSmartHouseData();
       int dataLength = tblDynamicSmartHouseData.GetRecordSize() * TblDynamicSmartHouseData.MAX_SLAVE_DEVICES;
@@ -174,11 +174,11 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
             tblDynamicSmartHouseData.NextRecord();
         }
 
-      Log(Message.MessageNr0006, "Got statuses", "GetSmartHouseStatuses", DeviceId);
+      Log(Message.DEBUG, "Got statuses", "GetSmartHouseStatuses", DeviceId);
       return smartHouseDeviceStatuses;
     }
     public void Dispose()
     {
-        Log(Message.MessageNr0006, "IN ", "Dispose", DeviceId);
+        Log(Message.DEBUG, "IN ", "Dispose", DeviceId);
     }
 }

@@ -226,7 +226,7 @@ namespace PelmeRia.Controllers.V9
         /// <param name="settings"></param>
         public void Add(FentevoData settings)
         {
-            Log(Message.PacketStatus, "Add IN " + Id, "Add", DeviceId);
+            Log(Message.DEBUG, "Add IN " + Id, "Add", DeviceId);
 
             Add_base(settings);
 
@@ -234,14 +234,14 @@ namespace PelmeRia.Controllers.V9
             if (!int.TryParse(settings.Get("MaximumPayloadSize", true), out this.MaximumPayloadSize) || !(this.MaximumPayloadSize > 0) || this.MaximumPayloadSize > MAX_PAYLOAD_SIZE)
             {
                 if (this.MaximumPayloadSize != 0)
-                    Log(Message.FunctionWarning, "MaximumPayloadSize invalid value", "Add", DeviceId, 3);
+                    Log(Message.WARNING, "MaximumPayloadSize invalid value", "Add", DeviceId, 3);
                 this.MaximumPayloadSize = MAX_PAYLOAD_SIZE;
             }
 
             if (this.controllerType == ControllerType.ProtocolReader)
             {
                 this.MaximumPayloadSize = 32;
-                Log(Message.FunctionWarning, "MaximumPayloadSize set 32 for ProtocolReader", "Add", DeviceId, 3);
+                Log(Message.WARNING, "MaximumPayloadSize set 32 for ProtocolReader", "Add", DeviceId, 3);
             }
 
             // Kontroluje, ci je sa priradena adresa nachadza v rozmedzi, na ktore je to zariadenie povolene.
@@ -291,7 +291,7 @@ namespace PelmeRia.Controllers.V9
                 }
                 catch (System.Exception)
                 {
-                    Log(Message.FunctionWarning, "ComPushKeepAliveInterval invalid value for " + Id, "Add", DeviceId);
+                    Log(Message.WARNING, "ComPushKeepAliveInterval invalid value for " + Id, "Add", DeviceId);
                 }
             }
 
@@ -305,7 +305,7 @@ namespace PelmeRia.Controllers.V9
             this.KeyMobile = settings.Get("KeyMobile", RWCardKjd);
             this.KeyThirdParty = settings.Get("KeyThirdParty", RWCardKtp);
 
-            Log(Message.PacketCompletion, "Add controller " + Id + " with address " + Address, "Add", DeviceId);
+            Log(Message.INFO, "Add controller " + Id + " with address " + Address, "Add", DeviceId);
         }
 
         /// <summary>
@@ -317,10 +317,10 @@ namespace PelmeRia.Controllers.V9
             switch (ret)
             {
                 case 0:
-                    Log(Message.PacketCompletion, "Open returned " + ret, "Connect", DeviceId);
+                    Log(Message.INFO, "Open returned " + ret, "Connect", DeviceId);
                     break;
                 default:
-                    Log(Message.FunctionWarning, "Open returned " + ret, "Connect", DeviceId);
+                    Log(Message.WARNING, "Open returned " + ret, "Connect", DeviceId);
                     break;
             }
         }
@@ -331,7 +331,7 @@ namespace PelmeRia.Controllers.V9
         public void Disconnect()
         {
             this._CommunicationLine.Close();
-            Log(Message.PacketCompletion, "Close called", "Disconnect", DeviceId);
+            Log(Message.INFO, "Close called", "Disconnect", DeviceId);
         }
 
         /// <summary>
@@ -349,10 +349,10 @@ namespace PelmeRia.Controllers.V9
             switch (ret)
             {
                 case 0:
-                    Log(Message.WaitingPacketDebug, "Reconnect returned " + ret, "Reconnect", DeviceId);
+                    Log(Message.DEBUG, "Reconnect returned " + ret, "Reconnect", DeviceId);
                     return true;
                 default:
-                    Log(Message.FunctionWarning, "Reconnect returned " + ret, "Reconnect", DeviceId);
+                    Log(Message.WARNING, "Reconnect returned " + ret, "Reconnect", DeviceId);
                     return false;
             }
         }
@@ -404,7 +404,7 @@ namespace PelmeRia.Controllers.V9
         /// </param>
         public void SetCommunicationLine(SDKCommunication line)
         {
-            Log(Message.PacketStatus, "SetCommunicationLine for " + Id, nameof(SetCommunicationLine), "");
+            Log(Message.DEBUG, "SetCommunicationLine for " + Id, nameof(SetCommunicationLine), "");
             _CommunicationLine = line;
         }
 
@@ -442,10 +442,10 @@ namespace PelmeRia.Controllers.V9
                 case 0:
                     Address = a;
                     Reconnect();
-                    Log(Message.WaitingPacketDebug, "SetAddress returned " + ret, "SetAddress", DeviceId);
+                    Log(Message.DEBUG, "SetAddress returned " + ret, "SetAddress", DeviceId);
                     break;
                 default:
-                    Log(Message.FunctionWarning, "SetAddress returned " + ret, "SetAddress", DeviceId);
+                    Log(Message.WARNING, "SetAddress returned " + ret, "SetAddress", DeviceId);
                     break;
             }
         }
@@ -472,7 +472,7 @@ namespace PelmeRia.Controllers.V9
         /// <returns>Stav aktuálnej, zvolenej adresy kontroléra.</returns>
         public override FentevoData GetSettings()
         {
-            Log(Message.PacketStatus, "In GetSettings", "GetSettings", DeviceId);
+            Log(Message.DEBUG, "In GetSettings", "GetSettings", DeviceId);
 
             FentevoData settings = GetApplicationSettings();
             settings.Merge(GetSystemSettings());
@@ -480,7 +480,7 @@ namespace PelmeRia.Controllers.V9
 
             this.Settings = settings;
 
-            Log(Message.PacketStatus, "Out GetSettings", "GetSettings", DeviceId);
+            Log(Message.DEBUG, "Out GetSettings", "GetSettings", DeviceId);
 
             return settings;
         }
@@ -724,7 +724,7 @@ namespace PelmeRia.Controllers.V9
             connectedControllerDeviceTime = GetTime();
             result.Set("Time", connectedControllerDeviceTime.ToString("o"));
 
-            Log(Message.PacketStatus, "LastEventOffset = " + LastEventOffset + " NewEventOffset = " + NewEventOffset, " GetApplicationSettings", DeviceId);
+            Log(Message.DEBUG, "LastEventOffset = " + LastEventOffset + " NewEventOffset = " + NewEventOffset, " GetApplicationSettings", DeviceId);
 
             OnDeviceReaderStateChanged(this.ReaderInfo);
             OnDeviceDoorStateChanged(this.DoorInfo);
@@ -755,7 +755,7 @@ namespace PelmeRia.Controllers.V9
             if ((this.connectedControllerVersion < Convert.ToUInt32("90846") || this.connectedControllerVersion == Convert.ToUInt32("90900")) && !isCommercialNameV2)
             {
                 // pouziva starou aplikaci - tabulka neexistuje
-                Log(Message.WaitingPacketDebug, "Unable to get ReaderStatus table, Unsupported firmware version: " + this.connectedControllerVersion + ". Consider firmware upgrade.", "GetAllReaderStatesFromDevice", DeviceId);
+                Log(Message.DEBUG, "Unable to get ReaderStatus table, Unsupported firmware version: " + this.connectedControllerVersion + ". Consider firmware upgrade.", "GetAllReaderStatesFromDevice", DeviceId);
                 return;
             }
 
@@ -775,7 +775,7 @@ namespace PelmeRia.Controllers.V9
             if ((this.connectedControllerVersion < Convert.ToUInt32("90846") || this.connectedControllerVersion == Convert.ToUInt32("90900")) && !isCommercialNameV2)
             {
                 // pouziva starou aplikaci - tabulka neexistuje
-                Log(Message.WaitingPacketDebug, "Unable to get ReaderStatus table, Unsupported firmware version: " + this.connectedControllerVersion + ". Consider firmware upgrade.", "GetReaderStateFromDevice", DeviceId);
+                Log(Message.DEBUG, "Unable to get ReaderStatus table, Unsupported firmware version: " + this.connectedControllerVersion + ". Consider firmware upgrade.", "GetReaderStateFromDevice", DeviceId);
                 return;
             }
 
@@ -794,7 +794,7 @@ namespace PelmeRia.Controllers.V9
 
             this.ReaderInfo.SetLastEvent(readerNr, table.LastEvent);
 
-            Log(Message.PacketStatus, "Reader " + readerNr + " card present: " + this.ReaderInfo.GetCardPresentStatus(readerNr) + ", card nr: " + this.ReaderInfo.GetCardNumber(readerNr), " GetReaderStateFromDevice", DeviceId);
+            Log(Message.DEBUG, "Reader " + readerNr + " card present: " + this.ReaderInfo.GetCardPresentStatus(readerNr) + ", card nr: " + this.ReaderInfo.GetCardNumber(readerNr), " GetReaderStateFromDevice", DeviceId);
         }
 
         /// <summary>
@@ -867,7 +867,7 @@ namespace PelmeRia.Controllers.V9
         /// </summary>
         public void SetFactoryDefaults()
         {
-            Log(Message.PacketStatus, $" FentevoV9Controller SetFactoryDefaults IN ", nameof(SetFactoryDefaults), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller SetFactoryDefaults IN ", nameof(SetFactoryDefaults), DeviceId);
             GetConnectedControlelerType();
             byte dfAddr = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
             CheckAddress(dfAddr);
@@ -877,7 +877,7 @@ namespace PelmeRia.Controllers.V9
             SetAddress(dfAddr); // starsie ovladace zmazu po tomto prikaze aj adresu
             WaitForController(30000);  // ovladac bol resetovan
             GetKeyManagerStatus();
-            Log(Message.PacketStatus, $" FentevoV9Controller SetFactoryDefaults OUT ", nameof(SetFactoryDefaults), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller SetFactoryDefaults OUT ", nameof(SetFactoryDefaults), DeviceId);
         }
 
         /// <summary>
@@ -885,7 +885,7 @@ namespace PelmeRia.Controllers.V9
         /// </summary>
         public void Format()
         {
-            Log(Message.PacketStatus, $" FentevoV9Controller SetFactoryDefaults IN ", nameof(SetFactoryDefaults), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller SetFactoryDefaults IN ", nameof(SetFactoryDefaults), DeviceId);
             GetConnectedControlelerType();
             byte dfAddr = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
             CheckAddress(dfAddr);
@@ -895,7 +895,7 @@ namespace PelmeRia.Controllers.V9
             SetAddress(dfAddr); // starsie ovladace zmazu po tomto prikaze aj adresu
             WaitForController(30000);  // ovladac bol resetovan
             GetKeyManagerStatus();
-            Log(Message.PacketStatus, $" FentevoV9Controller SetFactoryDefaults OUT ", nameof(SetFactoryDefaults), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller SetFactoryDefaults OUT ", nameof(SetFactoryDefaults), DeviceId);
         }
 
         /// <summary>
@@ -903,9 +903,9 @@ namespace PelmeRia.Controllers.V9
         /// </summary>
         public void StartAddressing()
         {
-            Log(Message.PacketStatus, $" FentevoV9Controller StartAddressing IN ", nameof(StartAddressing), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller StartAddressing IN ", nameof(StartAddressing), DeviceId);
             ExecuteFunction(SDKV9Functions.StartAddressing, SDKV9Attributes.None);
-            Log(Message.PacketStatus, $" FentevoV9Controller StartAddressing OUT ", nameof(StartAddressing), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller StartAddressing OUT ", nameof(StartAddressing), DeviceId);
         }
 
         /// <summary>
@@ -913,9 +913,9 @@ namespace PelmeRia.Controllers.V9
         /// </summary>
         public void StopAddressing()
         {
-            Log(Message.PacketStatus, $" FentevoV9Controller StopAddressing IN ", nameof(StopAddressing), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller StopAddressing IN ", nameof(StopAddressing), DeviceId);
             ExecuteFunction(SDKV9Functions.FinishAddressing, SDKV9Attributes.None);
-            Log(Message.PacketStatus, $" FentevoV9Controller StopAddressing OUT ", nameof(StopAddressing), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller StopAddressing OUT ", nameof(StopAddressing), DeviceId);
         }
 
         /// <summary>
@@ -936,7 +936,7 @@ namespace PelmeRia.Controllers.V9
         /// <param name="newAddress">nova adresa</param>
         public void ChangeControllerAddress(int newAddress)
         {
-            Log(Message.PacketStatus, $" FentevoV9Controller ChangeControllerAddress IN ", nameof(ChangeControllerAddress), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller ChangeControllerAddress IN ", nameof(ChangeControllerAddress), DeviceId);
             byte masterAddress = Convert.ToByte(newAddress);
             GetConnectedControlelerType();
             CheckControllerAddress(this.connectedControllerDescriptor, masterAddress);
@@ -946,7 +946,7 @@ namespace PelmeRia.Controllers.V9
             CheckReply(ret);
             Address = masterAddress; // bez tejto zmeny tam nezostava nova adresa
             WaitForController(30000);  // ovladac bol resetovan
-            Log(Message.PacketStatus, $" FentevoV9Controller ChangeControllerAddress OUT ", nameof(ChangeControllerAddress), DeviceId);
+            Log(Message.DEBUG, $" FentevoV9Controller ChangeControllerAddress OUT ", nameof(ChangeControllerAddress), DeviceId);
         }
 
         /// <summary>
@@ -955,7 +955,7 @@ namespace PelmeRia.Controllers.V9
         /// <param name="data">nastavenie</param>
         public void UpdateSettings(FentevoData data)
         {
-            Log(Message.PacketCompletion, "IN for " + Name, "UpdateSettings", DeviceId, 3);
+            Log(Message.INFO, "IN for " + Name, "UpdateSettings", DeviceId, 3);
             this.GetConnectedControlelerType();
 
             FentevoData actualSettings = PrepareV9Settings(data);
@@ -968,7 +968,7 @@ namespace PelmeRia.Controllers.V9
                 this.SetCounterShownData();
             }
 
-            Log(Message.PacketCompletion, "UpdateSettings V9 completed!", "UpdateSettingsV9", DeviceId);
+            Log(Message.INFO, "UpdateSettings V9 completed!", "UpdateSettingsV9", DeviceId);
         }
 
         /// <summary>
