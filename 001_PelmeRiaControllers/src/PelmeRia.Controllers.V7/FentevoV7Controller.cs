@@ -136,9 +136,7 @@ namespace PelmeRia.Controllers.V7 {
 
 		public override FentevoData GetSettings() {
 			Log(Message.DEBUG, "In GetSettings", "GetSettings", this.DeviceId);
-			FentevoData settings = new FentevoData();
-
-			settings = this.GetApplicationSettings();
+			FentevoData settings = this.GetApplicationSettings();
 			settings.Merge(this.GetSystemSettings());
 			settings.Merge(this.GetFingerSettings());
 			this.Settings = settings;
@@ -155,7 +153,7 @@ namespace PelmeRia.Controllers.V7 {
 			Dictionary<string, FentevoByteTableItem> tableItems;
 			tableItems = _Definitions.DefStatus.GetTableItems();
 			foreach (KeyValuePair<string, FentevoByteTableItem> tableItem in tableItems) {
-				var value = (string)_Definitions.DefStatus.GetValueAsString(record, tableItem.Key);
+				var value = _Definitions.DefStatus.GetValueAsString(record, tableItem.Key);
 				data.Set(tableItem.Key, value);
 			}
 			tableItems = _Definitions.DefApplication.GetTableItems();
@@ -163,7 +161,7 @@ namespace PelmeRia.Controllers.V7 {
 				var value = string.Empty;
 				switch (tableItem.Key) {
 					case "Model":
-						this.connectedControllerModel = (string)_Definitions.DefApplication.GetValueAsString(record, tableItem.Key);
+						this.connectedControllerModel = _Definitions.DefApplication.GetValueAsString(record, tableItem.Key);
 						value = this.connectedControllerModel;
 						break;
 					case "Time":
@@ -185,7 +183,7 @@ namespace PelmeRia.Controllers.V7 {
 						value = this.connectedControllerMemoryCapacity.ToString();
 						break;
 					default:
-						value = (string)_Definitions.DefApplication.GetValueAsString(record, tableItem.Key);
+						value = _Definitions.DefApplication.GetValueAsString(record, tableItem.Key);
 						break;
 				}
 
@@ -439,12 +437,11 @@ namespace PelmeRia.Controllers.V7 {
 			#region prepare structures
 
 			StructureOptimizer so = new StructureOptimizer();
-			List<Structure> structures = new List<Structure>();
+			List<Structure> structures;
 
 			int usersCount = 1;
 			int usersLength = 0;
-			bool apbOn = false;
-			apbOn = GetSettingValue("PathAfterReader", true) != "0" || GetSettingValue("PathAfterDoorSwitch", true) != "0";
+			bool apbOn = GetSettingValue("PathAfterReader", true) != "0" || GetSettingValue("PathAfterDoorSwitch", true) != "0";
 			if (apbOn && options.Reset && GetSettingValue("PathResetClear", true) != "0") apbOn = false;
 			if (apbOn) {
 				Log(Message.DEBUG, "Anti pass back support is on.");
@@ -498,7 +495,7 @@ namespace PelmeRia.Controllers.V7 {
 					_Definitions.DefUser.SetValue(ref user, "RollCounter", 16); // For Key Manager "RollCounter" must be:  LastInsertedKey > 0 for new users or some random value for existing users
 				}
 				if (user2.ValidTill.Year > 1) {
-					ushort d = (ushort)((ushort)(((ushort)(user2.ValidTill.Year % 100)) << 9) + (ushort)(((ushort)user2.ValidTill.Month) << 5) + (ushort)user2.ValidTill.Day);
+					ushort d = (ushort)(((user2.ValidTill.Year % 100) << 9) + (user2.ValidTill.Month << 5) + user2.ValidTill.Day);
 					_Definitions.DefUser.SetValue(ref user, "ValidTillByte0", (byte)((d) & 0xFF));
 					_Definitions.DefUser.SetValue(ref user, "ValidTillByte1", (byte)((d >> 8) & 0xFF));
 					_Definitions.DefUser.SetValue(ref user, "DateValidation", 255);
@@ -603,12 +600,11 @@ namespace PelmeRia.Controllers.V7 {
 				switch (this.controllerType) {
 					case ControllerType.KEY_MANAGER_DBX_V9:
 						if (structure.ReaderFrom <= 4 && structure.ReaderTo <= 4) {
-							int v = settings.Get("PLCMode", true) switch {
+							plcMode = settings.Get("PLCMode", true) switch {
 								"2" => STRUCT_TYPE_IO_MODULE,
 								"1" => STRUCT_TYPE_KEY_MANAGER,
 								_ => STRUCT_TYPE_KEY_MANAGER,
 							};
-							plcMode = Convert.ToByte(v);
 						}
 						break;
 					case ControllerType.IO_MODULE:
@@ -624,13 +620,10 @@ namespace PelmeRia.Controllers.V7 {
 				_Definitions.DefStructure.SetValue(ref structureBytes, "Function", structure.Function);
 				for (int i = 0; i < intervalsCountInStruct; i++) intervalBytes[i] = 0;
 				int intervalIndex = 0;
-				string ints = "[";
 				foreach (Tuple<int, int> intervalId in structure.IntervalIds.Select(i => new Tuple<int, int>(i.Item1, i.Item5)).Distinct()) {
 					intervalBytes[intervalIndex] = (byte)intervalNumbers[intervalId];
-					ints += intervalId.ToString() + " (cntl. index = " + intervalBytes[intervalIndex].ToString() + "), ";
 					intervalIndex++;
 				}
-				ints += "]";
 				_Definitions.DefStructure.SetValue(ref structureBytes, "Intervals", intervalBytes);
 				_Definitions.DefStructure.NextRecord();
 				Log(Message.DEBUG, "Structure: " + structure.ToString());
@@ -910,7 +903,6 @@ namespace PelmeRia.Controllers.V7 {
 			_Definitions.DefMemoryPacketRead.SetValue("A1", (address % (256 * 256)) / 256);
 			_Definitions.DefMemoryPacketRead.SetValue("A0", address % 256);
 			_Definitions.DefMemoryPacketRead.SetValue("Length", length);
-			int size = _Definitions.DefMemoryPacketRead.GetLastAffected();
 
 			byte[] record = _Definitions.DefMemoryPacketRead.GetRecord();
 
@@ -979,7 +971,6 @@ namespace PelmeRia.Controllers.V7 {
 			string d = "";
 			foreach (byte b in memory) d += ":" + b.ToString("X2");
 			Log(Message.DEBUG, "Memory write dump: " + d, "MemoryPacketWrite", this.DeviceId);
-			int size = _Definitions.DefMemoryPacketRead.GetLastAffected();
 			byte[] record = _Definitions.DefMemoryPacketRead.GetRecord();
 			while (retry >= 0) {
 				try {
@@ -1008,7 +999,6 @@ namespace PelmeRia.Controllers.V7 {
 			_Definitions.DefMemoryCardWrite.SetValue("A1", (address % (256 * 256)) / 256);
 			_Definitions.DefMemoryCardWrite.SetValue("A0", address % 256);
 			_Definitions.DefMemoryCardWrite.SetValue("Data", memory);
-			int size = _Definitions.DefMemoryCardWrite.GetLastAffected();
 			byte[] record = _Definitions.DefMemoryCardWrite.GetRecord();
 			while (retry >= 0) {
 				try {
@@ -1064,12 +1054,12 @@ namespace PelmeRia.Controllers.V7 {
 
 			_Definitions.DefDisplayMemory.SetValue("Text", displayTextBytes);
 			byte[] record = _Definitions.DefDisplayMemory.GetRecord();
-			if (record.Length > 128) {
-				byte[] temp = new byte[record.Length - 128];
-				Array.Copy(record, 128, temp, 0, record.Length - 128);
-				MemoryWrite(FentevoV7Definitions.ADDRESS_DISPLAY + 128, temp);
-				temp = new byte[128];
-				Array.Copy(record, 0, temp, 0, 128);
+			if (record.Length > MAX_PAYLOAD_SIZE) {
+				byte[] temp = new byte[record.Length - MAX_PAYLOAD_SIZE];
+				Array.Copy(record, MAX_PAYLOAD_SIZE, temp, 0, record.Length - MAX_PAYLOAD_SIZE);
+				MemoryWrite(FentevoV7Definitions.ADDRESS_DISPLAY + MAX_PAYLOAD_SIZE, temp);
+				temp = new byte[MAX_PAYLOAD_SIZE];
+				Array.Copy(record, 0, temp, 0, MAX_PAYLOAD_SIZE);
 				MemoryWrite(FentevoV7Definitions.ADDRESS_DISPLAY, temp);
 			} else {
 				MemoryWrite(FentevoV7Definitions.ADDRESS_DISPLAY, record);
@@ -1100,7 +1090,6 @@ namespace PelmeRia.Controllers.V7 {
 			card[1] = (byte)((cardNumber >> 8) & 0xFF);
 			card[2] = (byte)((cardNumber >> 0) & 0xFF);
 			_Definitions.DefFindCard.SetValue("Card", card);
-			int size = _Definitions.DefFindCard.GetLastAffected();
 			byte[] record = _Definitions.DefFindCard.GetRecord();
 			byte[] data = null;
 			while (retry >= 0) {
@@ -1135,7 +1124,7 @@ namespace PelmeRia.Controllers.V7 {
 				string cardOnController = ((record[0] << 16) + (record[1] << 8) + record[2]).ToString();
 				if (cardOnController != card) throw new FentevoExceptionBadData("Got different card from controller " + cardOnController + ". Expected " + card);
 				_Definitions.DefUser.FirstRecord();
-				ushort d = (ushort)(((ushort)(date.Year % 100) << 9) + ((ushort)date.Month << 5) + (ushort)date.Day);
+				ushort d = (ushort)(((date.Year % 100) << 9) + (date.Month << 5) + date.Day);
 				_Definitions.DefUser.SetValue(ref record, "ValidTillByte0", ((byte)((d >> (8 * 0)) & 0xFF)));
 				_Definitions.DefUser.SetValue(ref record, "ValidTillByte1", ((byte)((d >> (8 * 1)) & 0xFF)));
 				if (date.Year > 2000) {
@@ -1206,8 +1195,8 @@ namespace PelmeRia.Controllers.V7 {
 				StatusFlag = 0x60;
 				return newEvents;
 			}
-			StatusFlag = (byte)((StatusFlag ^ (byte)0x10) & (byte)0xDF);
-			int numberOfEvents = ((int)(data.Length - 7)) / EVENT_LENGTH;
+			StatusFlag = (byte)((StatusFlag ^ 0x10) & 0xDF);
+			int numberOfEvents = (data.Length - 7) / EVENT_LENGTH;
 			_Definitions.DefEvent.SetOffset(7);
 			_Definitions.DefEvent.SetRecordSize(EVENT_LENGTH);
 			var receivedAt = DateTime.Now;
@@ -1234,7 +1223,7 @@ namespace PelmeRia.Controllers.V7 {
 							break;
 						case 5:
 							Log(Message.WARNING, "Remapping event type from Auto_off (5) to Error (13) on " + jEvent.ToString(), "GetNewEvents", this.DeviceId, 3);
-							jEvent.EventId = (byte)13;
+							jEvent.EventId = 13;
 							break;
 					}
 				} else {
@@ -1382,8 +1371,7 @@ namespace PelmeRia.Controllers.V7 {
 
 			while (card != 0xFFFFFF) {
 				FentevoData user = new FentevoData();
-				byte[] l = new byte[3];
-				l = (byte[])_Definitions.DefUser.GetValue(record, "Card", 3);
+				byte[] l = (byte[])_Definitions.DefUser.GetValue(record, "Card", 3);
 				card = ((UInt32)l[0] << 16) + ((UInt32)l[1] << 8) + (UInt32)l[2];
 
 				if (card == 0xFFFFFF) {
@@ -1465,14 +1453,13 @@ namespace PelmeRia.Controllers.V7 {
 				targetAddress = FentevoV7Definitions.ADDRESS_FIRMWARE_BIG;
 			}
 
-			int i, addres = 0;
+			int i;
 			byte[] data;
 			int packetCount = newFirmware.Length / MaximumPayloadSize;
 			try {
 				bool isBio = (c == '2' || c == '4');
 				for (i = 0; i < packetCount; i++) {
 					data = FentevoByteTable.GetSubArray(newFirmware, i * MaximumPayloadSize, MaximumPayloadSize);
-					addres = targetAddress + i * MaximumPayloadSize;
 					MemoryPacketWrite(targetAddress + i * MaximumPayloadSize, data, 15);
 					progress?.Report(97 * i / packetCount, "FIRMWARE_UPLOAD_INPROGRESS");
 					if (isBio) {

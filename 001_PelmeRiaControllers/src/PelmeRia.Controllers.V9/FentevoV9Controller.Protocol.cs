@@ -80,8 +80,8 @@ namespace PelmeRia.Controllers.V9
             rec.CounterMode = Convert.ToByte(_Definitions.DefCardData.GetValueAsString(data, "RWCDFlagsCounterMode")) > 0;
             rec.ValueMode = Convert.ToByte(_Definitions.DefCardData.GetValueAsString(data, "RWCDFlagsValueMode")) > 0;
             rec.IdType = Convert.ToByte(_Definitions.DefCardData.GetValueAsString(data, "RWCDIdType"));
-            rec.ValidFrom = UnPackDate((UInt16)Convert.ToUInt16(_Definitions.DefCardData.GetValueAsString(data, "RWCDValidFrom")));
-            rec.ValidTo = UnPackDate((UInt16)Convert.ToUInt16(_Definitions.DefCardData.GetValueAsString(data, "RWCDValidTo")));
+            rec.ValidFrom = UnPackDate(Convert.ToUInt16(_Definitions.DefCardData.GetValueAsString(data, "RWCDValidFrom")));
+            rec.ValidTo = UnPackDate(Convert.ToUInt16(_Definitions.DefCardData.GetValueAsString(data, "RWCDValidTo")));
             rec.LinkCode = Convert.ToUInt16(_Definitions.DefCardData.GetValueAsString(data, "RWCDLink"));
             rec.TemplateNr = Convert.ToUInt16(_Definitions.DefCardData.GetValueAsString(data, "RWCDTemplateNrRdr1"));
             // The TimeSpan constructor does not range-check hours and minutes; an hour of 25
@@ -154,7 +154,7 @@ namespace PelmeRia.Controllers.V9
         {
             byte[] rec = CreateProtocolCardOSSInfo();
 
-            byte[] idBytes = BitConverter.GetBytes((UInt32)cardCode).ToArray();
+            byte[] idBytes = BitConverter.GetBytes(cardCode);
             // The card code is stored most significant byte first, whatever the host byte order.
             if (BitConverter.IsLittleEndian) idBytes = idBytes.Reverse().ToArray();
             byte[] lidBytes = new byte[_Definitions.DefCardDataOSSInfo.GetLengthOf("RWCDOSSInfoCardID")];

@@ -622,8 +622,7 @@ namespace PelmeRia.Controllers.V9
 
             try
             {
-                PhysicalAddress addr = PhysicalAddress.Parse(s2);
-                return addr;
+                return PhysicalAddress.Parse(s2);
             }
             catch
             {

@@ -57,11 +57,10 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         }
 
         StructureOptimizer optimizer = new StructureOptimizer();
-        List<Structure> datastruc = new List<Structure>(500);
-        bool apbEnabled = false;
+        List<Structure> datastruc;
         // Anti pass back is on if either path setting is nonzero. A reset with PathResetClear set
         // turns it off, so the stored statuses are neither read nor changed.
-        apbEnabled = (GetSettingValue("PathAfterReader", true) != "0" || GetSettingValue("PathAfterDoorSwitch", true) != "0");
+        bool apbEnabled = (GetSettingValue("PathAfterReader", true) != "0" || GetSettingValue("PathAfterDoorSwitch", true) != "0");
         if (apbEnabled && options.Reset && GetSettingValue("PathResetClear", true) != "0")
             apbEnabled = false;
         if (apbEnabled)
@@ -95,7 +94,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         progress?.Report(currentWriteProgress, "Preparing users");
         // The users and names tables are written in ascending order of the card's low 32 bits.
         // Convert.ToUInt64 throws on a CardID that is not numeric.
-        foreach (var user in options.Users.OrderBy(u => (ulong)Convert.ToUInt64(u.CardID) & CardMask & 0xFFFFFFFF))
+        foreach (var user in options.Users.OrderBy(u => Convert.ToUInt64(u.CardID) & CardMask & 0xFFFFFFFF))
         {
             optimizer.NewUser();
             foreach (var interval in user.Intervals.Where(i => !i.DoNotSend))
@@ -715,30 +714,30 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         this.WaitForController();
         this.ClearTable(SDKV9Table.Users);
         progress?.Report(21, "Writing users");
-        ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.Users, 0, bufUserUsers, progress?.AttachChildProgress(40));
+        this.MemoryWrite(SDKV9Table.Users, 0, bufUserUsers, progress?.AttachChildProgress(40));
         Log(LogMessage.DEBUG, $"Users written.", nameof(SetData), DeviceId, 10);
         progress?.Report(61, "Clear structures");
         this.WaitForController();
         this.ClearTable(SDKV9Table.AccessControlStructures);
         progress?.Report(63, "Write structures");
-        ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.AccessControlStructures, 0, bufUserGroups, null);
+        this.MemoryWrite(SDKV9Table.AccessControlStructures, 0, bufUserGroups, null);
         Log(LogMessage.DEBUG, $"Structures written.", nameof(SetData), DeviceId, 10);
         this.WaitForController();
         this.ClearTable(SDKV9Table.AutomaticFunctions);
         progress?.Report(65, "Write auto structures");
-        ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.AutomaticFunctions, 0, bufAutoFunctions, null);
+        this.MemoryWrite(SDKV9Table.AutomaticFunctions, 0, bufAutoFunctions, null);
         Log(LogMessage.DEBUG, $"automatic structures written.", nameof(SetData), DeviceId, 10);
         progress?.Report(67, "Clear time records");
         this.WaitForController();
         this.ClearTable(SDKV9Table.TimeRecords);
         progress?.Report(68, "Write time records");
-        ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.TimeRecords, 0, bufTimeRecords, null);
+        this.MemoryWrite(SDKV9Table.TimeRecords, 0, bufTimeRecords, null);
         Log(LogMessage.DEBUG, $"Time Records written.", nameof(SetData), DeviceId, 10);
         progress?.Report(70, "Clear table names");
         this.WaitForController();
         this.ClearTable(SDKV9Table.UserNames);
         progress?.Report(75, "Write names");
-        ((FentevoControllerBase)this).MemoryWrite(SDKV9Table.UserNames, 0, bufUserNames, progress?.AttachChildProgress(20));
+        this.MemoryWrite(SDKV9Table.UserNames, 0, bufUserNames, progress?.AttachChildProgress(20));
         Log(LogMessage.DEBUG, $"Names written.", nameof(SetData), DeviceId, 10);
         progress?.Report(95, "Write intervals");
         this.WaitForController();

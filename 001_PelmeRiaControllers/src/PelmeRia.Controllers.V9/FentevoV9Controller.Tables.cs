@@ -246,7 +246,7 @@ namespace PelmeRia.Controllers.V9
         }
         byte[] MemoryRead(SDKV9Table table, int offset, int length, int retry, int chunkSize, TaskProgress? progress = null)
         {
-            Log(Message.DEBUG, $"MemoryRead IN table:{table.ToString()} offset:{offset.ToString()} length:{length.ToString()}", "MemoryRead", DeviceId);
+            Log(Message.DEBUG, $"MemoryRead IN table:{table} offset:{offset} length:{length}", "MemoryRead", DeviceId);
 
             MemoryStream ms = new MemoryStream();
             byte[] packetBuffer;
@@ -281,13 +281,13 @@ namespace PelmeRia.Controllers.V9
         byte[] MemoryPacketRead(SDKV9Table table, int offset, int length, int retry, SDKV9Attributes atr, bool checkReplyLength)
         {
             byte[]? replyData = null;
-            int replyStatus = -15;
+            int replyStatus = (int)CommunicationError.NotSent;
 
             for (int i = 0; i <= retry; i++)
             {
                 if (Reconnect() == false)
                 {
-                    replyStatus = -10;
+                    replyStatus = (int)CommunicationError.ReconnectFailed;
                     DeviceStatus.PacketNumErrorInc();
                     break;
                 }
@@ -308,7 +308,7 @@ namespace PelmeRia.Controllers.V9
 
                 if (replyStatus >= 0 && replyStatus != length)
                 {
-                    replyStatus = -23;
+                    replyStatus = (int)CommunicationError.LengthMismatch;
                 }
                 if (i < retry) System.Threading.Thread.Sleep(PacketRetryDelay);
             }
@@ -326,7 +326,7 @@ namespace PelmeRia.Controllers.V9
         }
         void MemoryWrite(SDKV9Table table, int offset, byte[] memory, int retry, int chunkSize, TaskProgress? progress = null)
         {
-            Log(Message.DEBUG, $"MemoryWrite IN table:{table.ToString()} offset:{offset.ToString()} length:{memory.Count().ToString()}", "MemoryRead", DeviceId);
+            Log(Message.DEBUG, $"MemoryWrite IN table:{table} offset:{offset} length:{memory.Length}", "MemoryRead", DeviceId);
 
             byte[] packetBuffer;
 
@@ -353,13 +353,13 @@ namespace PelmeRia.Controllers.V9
         }
         void MemoryPacketWrite(SDKV9Table table, uint offset, byte[] memory, int retry, SDKV9Attributes atr)
         {
-            int replyStatus = -15;
+            int replyStatus = (int)CommunicationError.NotSent;
 
             for (int i = 0; i <= retry; i++)
             {
                 if (Reconnect() == false)
                 {
-                    replyStatus = -10;
+                    replyStatus = (int)CommunicationError.ReconnectFailed;
                     DeviceStatus.PacketNumErrorInc();
                     break;
                 }
@@ -390,13 +390,13 @@ namespace PelmeRia.Controllers.V9
         {
             SDKV9Attributes atr = SDKV9Attributes.atr_NONE;
             if (writeBack) atr = SDKV9Attributes.atr_WRBACK;
-            int replyStatus = -15;
+            int replyStatus = (int)CommunicationError.NotSent;
 
             for (int i = 0; i <= retry; i++)
             {
                 if (Reconnect() == false)
                 {
-                    replyStatus = -10;
+                    replyStatus = (int)CommunicationError.ReconnectFailed;
                     DeviceStatus.PacketNumErrorInc();
                     break;
                 }
@@ -429,8 +429,6 @@ namespace PelmeRia.Controllers.V9
 
             if (table == SDKV9Table.tPasswordKeyboard || table == SDKV9Table.tSingleCreditCommand)
             {
-                key = (UInt32)(0xFFFFFFFE);
-
                 // Calculate access key
                 DateTime rightNow = DateTime.Now;
 

@@ -45,8 +45,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
         foreach (var line in text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             if(AccessPoint.TryParse(line,out accessPoint))
             result.Add(accessPoint);
-        var accessPoints = result.GroupBy(ap => ap.SSID).Select(ap=>ap.First()).ToList();
-        return accessPoints;
+        return result.GroupBy(ap => ap.SSID).Select(ap=>ap.First()).ToList();
     }
 
     public void UpdateWiFiSettings(FentevoData settings)

@@ -274,7 +274,7 @@ namespace PelmeRia.Controllers.V9
 
             // Dĺžka fyzického identifikátora je konfigurovateľná.
             CardNumberLength lenCardNumber = settings.Get<CardNumberLength>("CardNumberLength", CardNumberLength._4bytes);
-            this.CardMask = ulong.MaxValue >> ((int)(64 - Math.Min((int)lenCardNumber * 8, 64)));
+            this.CardMask = ulong.MaxValue >> (64 - Math.Min((int)lenCardNumber * 8, 64));
 
             // Zapnutie/vypnutie pushovania udalosti.
             if (settings.Get("EnablePushEvents", true) != null)
@@ -652,7 +652,7 @@ namespace PelmeRia.Controllers.V9
                         this.connectedControllerSoftwareFuses = (SoftwareFuses)BitConverter.ToUInt32((byte[])this._Definitions.DefApplication.GetValue(dResult, "SoftwareFuses"), 0);
                         break;
                     case "HardwareFuses":
-                        this.connectedControllerHardwareFuses = (HardwareFuses)(int)BitConverter.ToUInt32((byte[])this._Definitions.DefApplication.GetValue(dResult, "HardwareFuses"), 0);
+                        this.connectedControllerHardwareFuses = (HardwareFuses)BitConverter.ToUInt32((byte[])this._Definitions.DefApplication.GetValue(dResult, "HardwareFuses"), 0);
                         break;
                     case "MACAddress":
                         this.connectedControllerMACAddress = this._Definitions.DefApplication.GetValue(dResult, "MACAddress").ToString();
@@ -684,7 +684,7 @@ namespace PelmeRia.Controllers.V9
             this.SetConnectedControllerCommitOptions();
 
             // novsi firmware (od 9.8) nebo CN2 zarizeni se identifikuje pomoci komercni znacky
-            if (!(versionMajor <= 9 && (versionMajor != 9 || versionMinor < 8)) || this.isCommercialNameV2)
+            if (versionMajor > 9 || (versionMajor == 9 && versionMinor >= 8) || this.isCommercialNameV2)
             {
                 if (this.isCommercialNameV2)
                 {
@@ -752,7 +752,7 @@ namespace PelmeRia.Controllers.V9
         /// </summary>
         private void GetAllReaderStatesFromDevice()
         {
-            if ((this.connectedControllerVersion < Convert.ToUInt32("90846") || this.connectedControllerVersion == Convert.ToUInt32("90900")) && !isCommercialNameV2)
+            if ((this.connectedControllerVersion < 90846 || this.connectedControllerVersion == 90900) && !isCommercialNameV2)
             {
                 // pouziva starou aplikaci - tabulka neexistuje
                 Log(Message.DEBUG, "Unable to get ReaderStatus table, Unsupported firmware version: " + this.connectedControllerVersion + ". Consider firmware upgrade.", "GetAllReaderStatesFromDevice", DeviceId);
@@ -772,7 +772,7 @@ namespace PelmeRia.Controllers.V9
         /// <param name="readerNr">cislo citacky</param>
         private void GetReaderStateFromDevice(int readerNr)
         {
-            if ((this.connectedControllerVersion < Convert.ToUInt32("90846") || this.connectedControllerVersion == Convert.ToUInt32("90900")) && !isCommercialNameV2)
+            if ((this.connectedControllerVersion < 90846 || this.connectedControllerVersion == 90900) && !isCommercialNameV2)
             {
                 // pouziva starou aplikaci - tabulka neexistuje
                 Log(Message.DEBUG, "Unable to get ReaderStatus table, Unsupported firmware version: " + this.connectedControllerVersion + ". Consider firmware upgrade.", "GetReaderStateFromDevice", DeviceId);
