@@ -196,7 +196,7 @@ namespace PelmeRia.Controllers.V7 {
 		}
 
 		public void SetFactoryDefaults() {
-			this.GetConnectedControlelerType();
+			this.GetConnectedControllerType();
 			var factoryAddress = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
 			this.CheckAddress(factoryAddress);
 			if (FentevoDevices.V7to9Controllers.Contains(connectedControllerType)) {
@@ -227,7 +227,7 @@ namespace PelmeRia.Controllers.V7 {
 		}
 
 		public void Format() {
-			this.GetConnectedControlelerType();
+			this.GetConnectedControllerType();
 			var factoryAddress = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
 			this.CheckAddress(factoryAddress);
 			if (FentevoDevices.V7to9Controllers.Contains(connectedControllerType)) {
@@ -267,14 +267,14 @@ namespace PelmeRia.Controllers.V7 {
 				this.ExecuteFunction(FentevoV7Definitions.FentevoTerminalFunctions.FUNCTION_STOP_DXB_ADDRESSING);
 			}
 		}
-		private void GetConnectedControlelerType() {
+		private void GetConnectedControllerType() {
 			if (this.connectedControllerType == ControllerType.UNKNOWN) {
 				this.GetApplicationSettings(0);
 			}
 		}
 		public void ChangeControllerAddress(int newAddress) {
 			var addr = Convert.ToByte(newAddress);
-			GetConnectedControlelerType();
+			GetConnectedControllerType();
 			CheckControllerAddress(connectedControllerDescriptor, addr);
 			CheckAddress(addr);
 
@@ -298,7 +298,7 @@ namespace PelmeRia.Controllers.V7 {
 
 		public void UpdateSettings(FentevoData data) {
 			Log(Message.INFO, "IN for " + Name, "UpdateSettings", this.DeviceId, 3);
-			GetConnectedControlelerType();
+			GetConnectedControllerType();
 			if (FentevoDevices.V7to9Controllers.Contains(this.controllerType)) {
 				this.UpdateSettingsV9(data);
 			} else {
@@ -841,22 +841,22 @@ namespace PelmeRia.Controllers.V7 {
 		}
 
 		public void SetTime(DateTime now, bool checkLastSetTime) {
-			DateTime now_utc = TimeZoneInfo.ConvertTime(now, this.TimeZone);
-			if (checkLastSetTime && now_utc > this.LastSetTime && now_utc < this.LastSetTime.AddSeconds(this.TimeSetFrequency)) return;
+			DateTime nowInControllerTimeZone = TimeZoneInfo.ConvertTime(now, this.TimeZone);
+			if (checkLastSetTime && nowInControllerTimeZone > this.LastSetTime && nowInControllerTimeZone < this.LastSetTime.AddSeconds(this.TimeSetFrequency)) return;
 			_Definitions.DefSetTime.NewRecord();
 			_Definitions.DefSetTime.SetValue("Const", 4);
 			_Definitions.DefSetTime.SetValue("Const2", 51);
-			_Definitions.DefSetTime.SetValue("Year", now_utc.Year % 100);
-			_Definitions.DefSetTime.SetValue("Month", now_utc.Month);
-			_Definitions.DefSetTime.SetValue("Day", now_utc.Day);
-			_Definitions.DefSetTime.SetValue("Hour", now_utc.Hour);
-			_Definitions.DefSetTime.SetValue("Minute", now_utc.Minute);
-			_Definitions.DefSetTime.SetValue("Second", now_utc.Second);
-			_Definitions.DefSetTime.SetValue("DayOfWeek", now_utc.DayOfWeek);
+			_Definitions.DefSetTime.SetValue("Year", nowInControllerTimeZone.Year % 100);
+			_Definitions.DefSetTime.SetValue("Month", nowInControllerTimeZone.Month);
+			_Definitions.DefSetTime.SetValue("Day", nowInControllerTimeZone.Day);
+			_Definitions.DefSetTime.SetValue("Hour", nowInControllerTimeZone.Hour);
+			_Definitions.DefSetTime.SetValue("Minute", nowInControllerTimeZone.Minute);
+			_Definitions.DefSetTime.SetValue("Second", nowInControllerTimeZone.Second);
+			_Definitions.DefSetTime.SetValue("DayOfWeek", nowInControllerTimeZone.DayOfWeek);
 			_Command.Build(Address, _Definitions.DefSetTime.GetRecord());
 			_Command.SendAndReceive(_CommunicationStream);
-			this.LastSetTime = now_utc;
-			connectedControllerDeviceTime = DateTimeUtils.RoundTimeToSeconds(now_utc);
+			this.LastSetTime = nowInControllerTimeZone;
+			connectedControllerDeviceTime = DateTimeUtils.RoundTimeToSeconds(nowInControllerTimeZone);
 		}
 
 		private int TranslateV9TableToV7Address(SDKV9Table table) {
@@ -1081,7 +1081,7 @@ namespace PelmeRia.Controllers.V7 {
 			return FindCard(code, this.PacketRetryCount);
 		}
 		private int FindCard(string code, int retry) {
-			GetConnectedControlelerType();
+			GetConnectedControllerType();
 			_Definitions.DefFindCard.NewRecord();
 			_Definitions.DefFindCard.SetValue("Const", 8);
 			byte[] card = new byte[3];
@@ -1173,7 +1173,7 @@ namespace PelmeRia.Controllers.V7 {
 				newEvents.AddRange(SoftwareEvents);
 				SoftwareEvents.Clear();
 			}
-			GetConnectedControlelerType();
+			GetConnectedControllerType();
 			SetTime(DateTime.Now, true);
 			_Definitions.DefStatusAndEvents.NewRecord();
 			_Definitions.DefStatusAndEvents.SetValue("Const", 7);
@@ -1442,7 +1442,7 @@ namespace PelmeRia.Controllers.V7 {
 		}
 
 		public void FirmwareUpload(byte[] newFirmware, TaskProgress progress = null) {
-			GetConnectedControlelerType();
+			GetConnectedControllerType();
 			var factoryAddress = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
 			this.CheckAddress(factoryAddress);
 			ClearTable(FentevoV7Definitions.TABLE_FIRMWARE);

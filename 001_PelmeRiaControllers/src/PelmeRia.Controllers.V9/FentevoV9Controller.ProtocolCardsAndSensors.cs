@@ -240,16 +240,16 @@ namespace PelmeRia.Controllers.V9
 
                 if (dataOffset < 0)
                 {
-                    var c = minutes + 2;
+                    var todayRecSize = minutes + 2;
 
-                    var nightRecSize = recSize - c;
+                    var nightRecSize = recSize - todayRecSize;
 
-                    byte[] parts = MemoryRead(SDKV9Table.SmartHouse30, initialOffsetInTable, c);
+                    byte[] parts = MemoryRead(SDKV9Table.SmartHouse30, initialOffsetInTable, todayRecSize);
                     byte[] rest = MemoryRead(SDKV9Table.SmartHouse30, initialOffsetInTable + recordSize - nightRecSize, nightRecSize);
 
                     data = new byte[recSize];
-                    Buffer.BlockCopy(parts, 0, data, 0, c);
-                    Buffer.BlockCopy(rest, 0, data, c, nightRecSize);
+                    Buffer.BlockCopy(parts, 0, data, 0, todayRecSize);
+                    Buffer.BlockCopy(rest, 0, data, todayRecSize, nightRecSize);
 
                 }
                 else
@@ -267,15 +267,15 @@ namespace PelmeRia.Controllers.V9
 
             Log(Message.DEBUG, "GetSmartHouseSensorData - VariableRow:" + variableRow + ",Read:" + data.Length, nameof(GetSmartHouseSensorData), DeviceId);
 
-            var todayMinutes = data.Length / 2;
+            var sampleCount = data.Length / 2;
             var minutesFromMidnight = (int)date.TimeOfDay.TotalMinutes;
-            var yesterdayMinutes = Math.Min(todayMinutes, minutesFromMidnight + 1);
+            var todayMinutes = Math.Min(sampleCount, minutesFromMidnight + 1);
 
-            var yesterdayMinutesBeforeMidnight = todayMinutes - yesterdayMinutes;
+            var yesterdayMinutes = sampleCount - todayMinutes;
 
-            var yesterdayStartIndex = (todayMinutes * 2) - (yesterdayMinutesBeforeMidnight * 2);
+            var yesterdayStartIndex = (sampleCount * 2) - (yesterdayMinutes * 2);
 
-            Log(Message.DEBUG, "GetSmartHouseSensorData - yesterdayMinutes:" + yesterdayMinutesBeforeMidnight + ",yesterdayStartIndex:" + yesterdayStartIndex, nameof(GetSmartHouseSensorData), DeviceId);
+            Log(Message.DEBUG, "GetSmartHouseSensorData - yesterdayMinutes:" + yesterdayMinutes + ",yesterdayStartIndex:" + yesterdayStartIndex, nameof(GetSmartHouseSensorData), DeviceId);
 
             // Yesterday data
             for (int i = yesterdayStartIndex; i < data.Length; i += 2)
@@ -304,20 +304,20 @@ namespace PelmeRia.Controllers.V9
 
             for (int i = 0; i < parsedData.Count; i++)
             {
-                ushort? data1 = parsedData[i];
+                ushort sensorValue = parsedData[i];
 
-                double day = 0;
+                double value = 0;
 
-                if (data1 != null && data1 != 0)
+                if (sensorValue != 0)
                 {
-                    day = data1.Value / 10.0;
+                    value = sensorValue / 10.0;
                 }
 
                 var timeOfData = time.AddMinutes(i);
 
                 var entry = new SensorDataValue
                 {
-                    Value = day,
+                    Value = value,
                     Time = timeOfData,
                     MeasuringQuantity = table,
                 };
@@ -330,9 +330,9 @@ namespace PelmeRia.Controllers.V9
 
                 Log(Message.DEBUG, "GetSmartHouseSensorData - Data for variableRow:" + variableRow, nameof(GetSmartHouseSensorData), DeviceId);
 
-                foreach (var c in smartHouseDestinationData)
+                foreach (var item in smartHouseDestinationData)
                 {
-                    Log(Message.DEBUG, "GetSmartHouseSensorData - Time=" + c.Time + ", Value=" + c.Value + ", MeasuringQuantity=" + c.MeasuringQuantity, nameof(GetSmartHouseSensorData), DeviceId);
+                    Log(Message.DEBUG, "GetSmartHouseSensorData - Time=" + item.Time + ", Value=" + item.Value + ", MeasuringQuantity=" + item.MeasuringQuantity, nameof(GetSmartHouseSensorData), DeviceId);
                 }
 
             }
@@ -466,7 +466,7 @@ namespace PelmeRia.Controllers.V9
         /// <param name="progress"></param>
         public bool SetCommCryptoKey(byte[] key, TaskProgress progress = null)
         {
-            GetConnectedControlelerType();
+            GetConnectedControllerType();
 
             if (connectedControllerType == ControllerType.V9)
             {
@@ -532,13 +532,13 @@ namespace PelmeRia.Controllers.V9
                 _Definitions.DefFormatTextBox.GetRecordSize()*24);
             List<KeyValuePair<int, byte[]>> inputSettings = new List<KeyValuePair<int, byte[]>>();
             bool counterShown = false;
-            for (int lbHeader = 0; lbHeader < data.Length;)
+            for (int offset = 0; offset < data.Length;)
             {
-                byte[] lbHeader2 = data.Skip(lbHeader).Take(16).ToArray();
-                if (lbHeader2[0] == 0xFF) break;
-                if (lbHeader2[0] == 8) counterShown = true;
-                inputSettings.Add(new KeyValuePair<int, byte[]>(lbHeader2[0], lbHeader2));
-                lbHeader += 16;
+                byte[] record = data.Skip(offset).Take(16).ToArray();
+                if (record[0] == 0xFF) break;
+                if (record[0] == 8) counterShown = true;
+                inputSettings.Add(new KeyValuePair<int, byte[]>(record[0], record));
+                offset += 16;
             }
             int inputCount = inputSettings.Count;
             if (counterShown && !connectedControllerShowCounterData)
@@ -581,8 +581,8 @@ namespace PelmeRia.Controllers.V9
         public void SetCounterValue(ushort counterId, int counterValue)
         {
             Log(Message.DEBUG, " FentevoV9Controller SetCounterValue " + counterId + " IN  ", nameof(SetCounterValue), DeviceId);
-            var t = _CommunicationLine.SetCounter(this.Address, _Param, (byte)counterId, counterValue);
-            CheckReply(t);
+            var replyStatus = _CommunicationLine.SetCounter(this.Address, _Param, (byte)counterId, counterValue);
+            CheckReply(replyStatus);
             Log(Message.DEBUG, " FentevoV9Controller SetCounterValue " + counterId + " OUT  ", nameof(SetCounterValue), DeviceId);
         }
 

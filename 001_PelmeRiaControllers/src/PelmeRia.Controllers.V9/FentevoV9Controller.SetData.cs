@@ -500,9 +500,9 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
 
             // Lookup uses (Id, OutputsOverride), so ids that differ only in the zeroed function
             // share one index. A pair missing from the map throws KeyNotFoundException.
-            foreach (var iTUpl in structure.IntervalIds.Select(i => Tuple.Create(i.Item1, i.Item5)).Distinct())
+            foreach (var intervalKey in structure.IntervalIds.Select(i => Tuple.Create(i.Item1, i.Item5)).Distinct())
             {
-                structureIntervalIndexes.Add(selectedIntervalsIndexes[iTUpl]);
+                structureIntervalIndexes.Add(selectedIntervalsIndexes[intervalKey]);
             }
             _Definitions.DefStructures.SetValue(
                 bufUserGroups,
@@ -528,7 +528,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
 
         foreach (var structure in valUserIntervalsComposed)
         {
-            var str1depth = new List<int>();
+            var intervalIndexes = new List<int>();
             var intList = selectedIntervals.Where(il => structure.Key.Contains(il.Id)).ToList();
             // A composed set with no selected intervals writes no record. Its users keep the
             // placeholder ValidFrom, and usrCount does not advance.
@@ -536,7 +536,7 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
             {
                 foreach (var i in intList)
                 {
-                    str1depth.Add(selectedIntervalsIndexes[new Tuple<int, int>(i.Id, i.OutputsOverride)]);
+                    intervalIndexes.Add(selectedIntervalsIndexes[new Tuple<int, int>(i.Id, i.OutputsOverride)]);
                 }
                 _Definitions.DefStructures.SetValue(
                     bufUserGroups,
@@ -587,10 +587,10 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
                     "TimeRecordOffset",
                     tr);
 
-                timeRecords.AddRange(str1depth);
+                timeRecords.AddRange(intervalIndexes);
                 _Definitions.DefStructures.NextRecord();
-                tr += str1depth.Count;
-                foreach (var u in userValIntListMap.Where(fdug => fdug.Item4 == structure.Value))
+                tr += intervalIndexes.Count;
+                foreach (var u in userValIntListMap.Where(entry => entry.Item4 == structure.Value))
                 {
                     _Definitions.DefUsers.SetOffset(u.Item2);
                     // ValidFrom for a validation user holds the record index of its composed
@@ -672,9 +672,9 @@ public partial class FentevoV9Controller : FentevoControllerBase, IFentevoContro
 
             List<int> structureIntervalIndexes = [];
 
-            foreach (var iTUpl in af.Intervals.Select(i => Tuple.Create(i.Item1, i.Item5)).Distinct())
+            foreach (var intervalKey in af.Intervals.Select(i => Tuple.Create(i.Item1, i.Item5)).Distinct())
             {
-                structureIntervalIndexes.Add(selectedIntervalsIndexes[iTUpl]);
+                structureIntervalIndexes.Add(selectedIntervalsIndexes[intervalKey]);
             }
             _Definitions.DefAutoFunctions.SetValue(
                 bufAutoFunctions,

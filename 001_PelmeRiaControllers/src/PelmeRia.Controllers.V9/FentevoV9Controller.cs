@@ -868,7 +868,7 @@ namespace PelmeRia.Controllers.V9
         public void SetFactoryDefaults()
         {
             Log(Message.DEBUG, $" FentevoV9Controller SetFactoryDefaults IN ", nameof(SetFactoryDefaults), DeviceId);
-            GetConnectedControlelerType();
+            GetConnectedControllerType();
             byte dfAddr = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
             CheckAddress(dfAddr);
             // Ostatné žiadne parametre nevstupujú do tohto typu.
@@ -886,7 +886,7 @@ namespace PelmeRia.Controllers.V9
         public void Format()
         {
             Log(Message.DEBUG, $" FentevoV9Controller SetFactoryDefaults IN ", nameof(SetFactoryDefaults), DeviceId);
-            GetConnectedControlelerType();
+            GetConnectedControllerType();
             byte dfAddr = FentevoDevices.GetDefaultAddress(this.connectedControllerDescriptor.controllerKind);
             CheckAddress(dfAddr);
             // Ostatné žiadne parametre nevstupujú do tohto typu.
@@ -921,7 +921,7 @@ namespace PelmeRia.Controllers.V9
         /// <summary>
         /// Získanie typu kontroléra.
         /// </summary>
-        private void GetConnectedControlelerType()
+        private void GetConnectedControllerType()
         {
             // To vypljva z dovodu, ze metoda curr. device descriptor vrti nekonzistetne typy controlleru, a paste SDK potrebuje pre spravne nasatvenie packetu spravne hodnoty
             if (this.connectedControllerType == ControllerType.Unknown)
@@ -938,7 +938,7 @@ namespace PelmeRia.Controllers.V9
         {
             Log(Message.DEBUG, $" FentevoV9Controller ChangeControllerAddress IN ", nameof(ChangeControllerAddress), DeviceId);
             byte masterAddress = Convert.ToByte(newAddress);
-            GetConnectedControlelerType();
+            GetConnectedControllerType();
             CheckControllerAddress(this.connectedControllerDescriptor, masterAddress);
             CheckAddress(masterAddress);
 
@@ -956,7 +956,7 @@ namespace PelmeRia.Controllers.V9
         public void UpdateSettings(FentevoData data)
         {
             Log(Message.INFO, "IN for " + Name, "UpdateSettings", DeviceId, 3);
-            this.GetConnectedControlelerType();
+            this.GetConnectedControllerType();
 
             FentevoData actualSettings = PrepareV9Settings(data);
 
