@@ -9,7 +9,7 @@ using Jantar.Application.Managers;
 using Jantar.JantarLibEX.Miscellaneous;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ProtocolFeatures = Jantar.Web.Shared.HttpProtocols;
+using Jantar.Web.Shared;
 using System.Diagnostics;
 using System.Reflection;
 using System.Collections.Generic;
@@ -57,15 +57,15 @@ namespace CodeksServiceManager
 			store.Open(OpenFlags.ReadOnly);
 			foreach (X509Certificate2 cert in store.Certificates)
 			{
-				var x = new ListViewItem((cert.HasPrivateKey ? "" : "Private key missing - ") + cert.GetNameInfo(X509NameType.SimpleName, false));
-				x.SubItems.Add(cert.GetNameInfo(X509NameType.SimpleName, true));
-				x.SubItems.Add(cert.GetExpirationDateString().Substring(0, 12));
-				x.SubItems.Add(cert.Thumbprint);
-				x.SubItems.Add(cert.SerialNumber);
-				lvCertificateList.Items.Add(x);
+				var item = new ListViewItem((cert.HasPrivateKey ? "" : "Private key missing - ") + cert.GetNameInfo(X509NameType.SimpleName, false));
+				item.SubItems.Add(cert.GetNameInfo(X509NameType.SimpleName, true));
+				item.SubItems.Add(cert.GetExpirationDateString().Substring(0, 12));
+				item.SubItems.Add(cert.Thumbprint);
+				item.SubItems.Add(cert.SerialNumber);
+				lvCertificateList.Items.Add(item);
 				if (certificateHashes.Contains(cert.Thumbprint.ToLower()))
 				{
-					x.Selected = true;
+					item.Selected = true;
 				}
 			}
 			store.Close();
@@ -77,7 +77,7 @@ namespace CodeksServiceManager
 				try
 				{
 					var parsed = new Uri(endpointConfigUrl);
-					comboBoxProtocol.SelectedIndex = comboBoxProtocol.Items.IndexOf(parsed.Scheme.ToString().ToUpper());
+					comboBoxProtocol.SelectedIndex = comboBoxProtocol.Items.IndexOf(parsed.Scheme.ToUpper());
 				}
 				catch (UriFormatException ex)
 				{
@@ -128,15 +128,15 @@ namespace CodeksServiceManager
 		{
 			switch (value)
 			{
-				case nameof(ProtocolFeatures.Http1):
+				case nameof(HttpProtocols.Http1):
 					return 1;
-				case nameof(ProtocolFeatures.Http1AndHttp2):
+				case nameof(HttpProtocols.Http1AndHttp2):
 					return 2;
-				case nameof(ProtocolFeatures.Http1AndHttp2AndHttp3):
+				case nameof(HttpProtocols.Http1AndHttp2AndHttp3):
 					return 3;
-				case nameof(ProtocolFeatures.Http2):
+				case nameof(HttpProtocols.Http2):
 					return 4;
-				case nameof(ProtocolFeatures.Http3):
+				case nameof(HttpProtocols.Http3):
 					return 5;
 				default:
 					return 0;
@@ -148,15 +148,15 @@ namespace CodeksServiceManager
 			switch (idx)
 			{
 				case 1:
-					return nameof(ProtocolFeatures.Http1);
+					return nameof(HttpProtocols.Http1);
 				case 2:
-					return nameof(ProtocolFeatures.Http1AndHttp2);
+					return nameof(HttpProtocols.Http1AndHttp2);
 				case 3:
-					return nameof(ProtocolFeatures.Http1AndHttp2AndHttp3);
+					return nameof(HttpProtocols.Http1AndHttp2AndHttp3);
 				case 4:
-					return nameof(ProtocolFeatures.Http2);
+					return nameof(HttpProtocols.Http2);
 				case 5:
-					return nameof(ProtocolFeatures.Http3);
+					return nameof(HttpProtocols.Http3);
 				case 0:
 				default:
 					return string.Empty;
