@@ -317,11 +317,11 @@ namespace PelmeRia.Controllers.V7 {
 			settings.Set("Memory", "2");
 			settings.Set("OutHEnabled", "0");          // At least software version 8.X: bits 0-3
 			settings.Set("OutLEnabled", "15");          // At least software version 8.X: bits 0-3
-			settings.Set("FlagsCTRBuzzer", UNICODE_DISABLED);         // At least software version 8.X: bit 0
+			settings.Set("FlagsCTRBuzzer", "255");         // At least software version 8.X: bit 0
 			settings.Set("FlagsFire", "0");                  // At least software version 8.X: bit 1
-			settings.Set("FlagsDoubleRead", UNICODE_DISABLED);        // At least software version 8.X: bit 2   123.3
-			settings.Set("FlagsCurrentSensorOff", UNICODE_DISABLED);  // At least software version 8.X: bit 3   123.3
-			settings.Set("FlagsNoLCDDisplay", UNICODE_DISABLED);      // At least software version 8.X: bit 4	  123.3
+			settings.Set("FlagsDoubleRead", "255");        // At least software version 8.X: bit 2   123.3
+			settings.Set("FlagsCurrentSensorOff", "255");  // At least software version 8.X: bit 3   123.3
+			settings.Set("FlagsNoLCDDisplay", "255");      // At least software version 8.X: bit 4	  123.3
 			settings.Set("FlagsPCOpensDoor", "0");		 // At least software version 9.7: bit 7
 			settings.Set("BCC7CryptByte", "0");              // At least software version 8.8: 0 - 255
 			settings.Set("Baud", "17");                      // BCC v8.9.3: readers 7 and 9,18: 17
@@ -330,59 +330,59 @@ namespace PelmeRia.Controllers.V7 {
 			settings.Set("MaxCard", "2176");                 // Yes for all
 			settings.Set("Licence", UNICODE_DISABLED);                // At least software version 8.5: bit 6
 			settings.Set("AlarmInp", "0");                   // According software versions: disabled(bit 1 NO or NC bit 0)
-			settings.Set("InpHEnabled", UNICODE_DISABLED);            // At least software version 8.7: bits 0-7
-			settings.Set("InpLEnabled", UNICODE_DISABLED);            // At least software version 8.7: bits 0-7
+			settings.Set("InpHEnabled", "255");            // At least software version 8.7: bits 0-7
+			settings.Set("InpLEnabled", "255");            // At least software version 8.7: bits 0-7
 			settings.Set("SummerDLS", "3");                  // At least software version 8.9: bits 0-7
 			settings.Set("AutumnDLS", "10");                 // At least software version 8.9: bits 0-7
 			settings.Set("ComDelay", "2");
-			settings.Set("DxbBaud", UNICODE_DISABLED);
+			settings.Set("DxbBaud", "255");
 			settings.Set("FirstLife", "21930");              // Yes for all
 			settings.Set("EvnRecLevel", "0");                // According software versions: V8.7 or newer
 
-			settings.Set("RdrStopFor", UNICODE_DISABLED);             // According software versions: all disabled
+			settings.Set("RdrStopFor", "255");             // According software versions: all disabled
 
 			settings.Set("CntVal", "0");
 			settings.Set("LEqMacro", "0");                   // Controllers with version older than 7.2.0: 16, else: 0
 			settings.Set("StartMacro", "0");                 // IO modules: 63, else: 0
 			settings.Set("GtMacro", "0");                    // According software versions: 0
 			settings.Set("ControllerLang", "0");             // Everything else but REX and REG older than 8.9.x: 0
-			settings.Set("Reader1Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader1Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader1KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader1CounterMode", "0");         // Yes for all
 			settings.Set("Reader1Output", "0");              // Yes for all
-			settings.Set("Reader2Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader2Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader2KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader2CounterMode", "0");         // Yes for all
 			settings.Set("Reader2Output", "0");              // Yes for all
-			settings.Set("Reader3Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader3Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader3KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader3CounterMode", "0");         // Yes for all
 			settings.Set("Reader3Output", "0");              // Yes for all
-			settings.Set("Reader4Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader4Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader4KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader4CounterMode", "0");         // Yes for all
 			settings.Set("Reader4Output", "0");              // Yes for all
-			settings.Set("Reader5Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader5Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader5KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader5CounterMode", "0");         // Yes for all
 			settings.Set("Reader5Output", "0");              // Yes for all
-			settings.Set("Reader6Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader6Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader6KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader6CounterMode", "0");         // Yes for all
 			settings.Set("Reader6Output", "0");              // Yes for all
-			settings.Set("Reader7Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader7Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader7KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader7CounterMode", "0");         // Yes for all
 			settings.Set("Reader7Output", "0");              // Yes for all
-			settings.Set("Reader8Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader8Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader8KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader8CounterMode", "0");         // Yes for all
 			settings.Set("Reader8Output", "0");              // Yes for all
-			settings.Set("Reader9Invert", UNICODE_DISABLED);          // CHN  v8.9.3: disabled
+			settings.Set("Reader9Invert", "255");          // CHN  v8.9.3: disabled
 			settings.Set("Reader9KeyFunctions", "0");        // Yes for all
 			settings.Set("Reader9CounterMode", "0");         // Yes for all
 			settings.Set("Reader9Output", "0");              // Yes for all
-			settings.Set("Reader10Invert", UNICODE_DISABLED);         // CHN  v8.9.3: disabled
+			settings.Set("Reader10Invert", "255");         // CHN  v8.9.3: disabled
 			settings.Set("Reader10KeyFunctions", "0");       // Yes for all
 			settings.Set("Reader10CounterMode", "0");        // Yes for all
 			settings.Set("Reader10Output", "0");             // Yes for all
